@@ -17,6 +17,7 @@ namespace EasyPlugins.Helpers
     using Microsoft.Crm.Sdk.Messages;
     using System.Web;
     using System.Windows.Forms;
+    using Script = DynamicExpresso;
   
     public static class SharedFunctions
     { 
@@ -76,7 +77,7 @@ namespace EasyPlugins.Helpers
                 }
         }
 
-        public static EntityCollection GetScheduledTrigger(IOrganizationService service, Guid id)
+        public static EntityCollection GetScheduledTrigger(this IOrganizationService service, Guid id)
         {
             QueryExpression triggersQuery = new QueryExpression(FieldTriggerDefinition.EntityName) { ColumnSet = new ColumnSet { AllColumns = true } };
             triggersQuery.Criteria.AddCondition(FieldTriggerDefinition.Columns.Id, ConditionOperator.Equal, id);
@@ -112,7 +113,7 @@ namespace EasyPlugins.Helpers
                 {
                     return ((OptionSetValue)o).Value;
                 }
-                else if (o is CrmComplexObject && ((CrmComplexObject)o).Type == CrmComplexType.OptionSetValue)
+                else if (o is CrmComplexObject && ((CrmComplexObject)o).Type == CrmComplexType.OptionSet)
                 {
                     return ((CrmComplexObject)o).Code;
                 }
@@ -135,7 +136,7 @@ namespace EasyPlugins.Helpers
             {
                 return ((EntityReference)o).Name;
             }
-            else if (o is CrmComplexObject && ((CrmComplexObject)o).Type == CrmComplexType.OptionSetValue)
+            else if (o is CrmComplexObject && ((CrmComplexObject)o).Type == CrmComplexType.OptionSet)
             {
                 return ((CrmComplexObject)o).Label;
             }
@@ -291,7 +292,7 @@ namespace EasyPlugins.Helpers
             {
                 return (OptionSetValue)o;
             }
-            else if (o is CrmComplexObject && ((CrmComplexObject)o).Type == CrmComplexType.OptionSetValue)
+            else if (o is CrmComplexObject && ((CrmComplexObject)o).Type == CrmComplexType.OptionSet)
             {
                 return new OptionSetValue(((CrmComplexObject)o).Code);
             }
@@ -335,7 +336,7 @@ namespace EasyPlugins.Helpers
             {
                 return ((CrmComplexObject)o).Id.ToString();
             }
-            else if (o is CrmComplexObject && ((CrmComplexObject)o).Type == CrmComplexType.OptionSetValue)
+            else if (o is CrmComplexObject && ((CrmComplexObject)o).Type == CrmComplexType.OptionSet)
             {
                 return ((CrmComplexObject)o).Code.ToString();
             }
@@ -611,7 +612,7 @@ namespace EasyPlugins.Helpers
                 var tmp = rule;
                 object returnValueElm = null;
                 object attribute = null;
-                if (tmp.AttributeState == AttributeState.Pre)
+                if (tmp.AttributeState == AttributeState.Before)
                 {
                     attribute = (preImage != null && preImage.Contains(tmp.LogicalName)) ? preImage[tmp.LogicalName] : null;
                 }

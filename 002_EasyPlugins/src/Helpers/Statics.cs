@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+
+namespace EasyPlugins.Helpers
+{
+    /// <summary>
+    /// State kept between executions of the steps.
+    /// </summary>
+    public static class Statics
+    {
+        /// <summary>
+        /// Option-set labels per entity name, then per attribute: code and label.
+        /// </summary>
+        public static Dictionary<string, Dictionary<string, List<Tuple<int, string>>>> OptionSetCache { get; set; }
+
+        /// <summary>
+        /// When false, saving a scheduled trigger neither plans nor fires it.
+        /// </summary>
+        public static bool EnableScheduleEngine = true;
+    }
+
+    /// <summary>
+    /// Period units as the UI stores them in PeriodUnit. WEEK is the UI's "Years" (4).
+    /// </summary>
+    public enum Schedule
+    {
+        HOUR = 1,
+        DAY = 2,
+        MONTH = 3,
+        WEEK = 4,
+        MINUTE = 5
+    }
+}
