@@ -173,6 +173,7 @@ namespace CrmHost
                 }
                 var record = Copy(target, null);
                 record[PrimaryIdAttribute(record.LogicalName)] = record.Id;
+                record["createdby"] = new EntityReference("systemuser", userId);
                 Store(record);
                 Log.Add(string.Format("{0}created {1}", Indent(depth), Describe(record)));
                 RunStep(new SynchronousPostCreateStep(), "Create", 40, target.LogicalName, target.Id, target, null, Copy(record, null), userId, depth, false);

@@ -1035,10 +1035,10 @@ namespace EasyPlugins.Helpers
                 {
                     // Every value except the loop's whole-row sequence is exposed, including the
                     // cells of other rows, so expressions can still address any row explicitly.
-                    interpreter.SetVariable(kvp.Key.Replace("#p", "_p"), UnboxValue(kvp.Value));
+                    interpreter.SetVariable(kvp.Key.Replace("#", "_"), UnboxValue(kvp.Value));
                 }
 
-                string condition = action.ConditionExpression.Expression.Replace("#p", "_p");
+                string condition = action.ConditionExpression.Expression.Replace("#", "_");
                 if (arrayReplaceRegex != null)
                 {
                     condition = arrayReplaceRegex.Replace(condition, "_p" + action.ForEachParamNumber + @"_${index2}_"+ i + "");
