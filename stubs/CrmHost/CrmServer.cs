@@ -323,6 +323,7 @@ namespace CrmHost
                 {
                     continue;
                 }
+                SetJobState(job.Id, 2, 20);
                 var service = new OrganizationService(this, job.Owner, 0);
                 foreach (var query in job.Queries)
                 {
@@ -338,15 +339,23 @@ namespace CrmHost
                         }
                     }
                 }
-                record = Find("asyncoperation", job.Id);
-                if (record != null)
-                {
-                    record = Copy(record, null);
-                    record["statecode"] = new OptionSetValue(3);
-                    record["statuscode"] = new OptionSetValue(30);
-                    Store(record);
-                }
+                SetJobState(job.Id, 3, 30);
                 RunAsyncSteps();
+            }
+        }
+
+        /// <summary>
+        /// A job in progress is locked (2, 20); a finished one completed (3, 30).
+        /// </summary>
+        private void SetJobState(Guid jobId, int state, int status)
+        {
+            var record = Find("asyncoperation", jobId);
+            if (record != null)
+            {
+                record = Copy(record, null);
+                record["statecode"] = new OptionSetValue(state);
+                record["statuscode"] = new OptionSetValue(status);
+                Store(record);
             }
         }
 
@@ -380,7 +389,8 @@ namespace CrmHost
             if (value is EntityReference)
             {
                 var reference = (EntityReference)value;
-                return string.Format("{0}:{1} ({2})", reference.LogicalName, reference.Id, NameOf(reference));
+                var name = NameOf(reference);
+                return string.Format("{0}:{1}{2}", reference.LogicalName, reference.Id, string.IsNullOrEmpty(name) ? "" : " (" + name + ")");
             }
             if (value is DateTime) return ((DateTime)value).ToString("u");
             if (value is bool) return (bool)value ? "true" : "false";

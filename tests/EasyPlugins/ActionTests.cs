@@ -69,6 +69,14 @@ namespace EasyPlugins.Tests
         }
 
         [Fact]
+        public void ALookupWithSeveralTargetsTakesTheEntityThatHasTheId()
+        {
+            var scenario = OnTaskCreated(ScenarioHost.CreateAction("letter", ScenarioHost.Field("regardingobjectid", "Lookup", "Guid.Parse(#p1)", "contact;account")), Account);
+            var regarding = (EntityReference)scenario.All("letter").Single()["regardingobjectid"];
+            Assert.Equal("account", regarding.LogicalName);
+        }
+
+        [Fact]
         public void SetStateChangesStateAndStatus()
         {
             var scenario = OnTaskCreated(Action("SetState", "EntityLogicalName='account'", IdOf("accountid", "#p1"),

@@ -43,6 +43,25 @@ namespace EasyPlugins.Tests
         }
 
         [Fact]
+        public void CalculatedRuleIndexesAPartyListWithTheP1IndexForm()
+        {
+            var first = new Entity("activityparty");
+            first["partyid"] = new EntityReference("contact", Guid.NewGuid());
+            var second = new Entity("activityparty");
+            second["partyid"] = new EntityReference("account", Guid.NewGuid());
+            var email = new Entity("email");
+            email["to"] = new EntityCollection(new List<Entity> { first, second });
+            var trigger = Trigger(
+                new CrmRule { ParamNumber = 1, Type = CrmRuleType.Attribute, LogicalName = "to" },
+                new CrmRule { ParamNumber = 2, Type = CrmRuleType.Calculated, Expression = "#p1[1]" });
+            trigger.Entity = "email";
+
+            var values = SharedFunctions.ProcessValues(trigger, null, email, email, Guid.Empty, Guid.Empty, null, null);
+
+            Assert.Equal(((EntityReference)second["partyid"]).Id, ((CrmComplexObject)values["#p2"]).Id);
+        }
+
+        [Fact]
         public void AbsentLookupAndOptionSetAttributesBecomeEmptyComplexObjects()
         {
             Statics.OptionSetCache = new Dictionary<string, Dictionary<string, List<Tuple<int, string>>>>

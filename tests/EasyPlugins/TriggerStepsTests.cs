@@ -44,6 +44,29 @@ namespace EasyPlugins.Tests
         }
 
         [Fact]
+        public void InactiveTriggersAndTriggersOfOtherEntitiesDoNothing()
+        {
+            var action = ScenarioHost.CreateAction("task", ScenarioHost.Field("subject", "String", "\"x\""));
+            var scenario = ScenarioHost.Run(
+                ScenarioHost.Trigger("account", "postcreate", "", action).Replace("<bool name='ep_active'>true", "<bool name='ep_active'>false"),
+                ScenarioHost.Trigger("contact", "postcreate", "", action),
+                "<create entity='account'><string name='name'>Contoso</string></create>");
+
+            Assert.Empty(scenario.All("task"));
+        }
+
+        [Fact]
+        public void UnreadableActionsCancelTheOperation()
+        {
+            var scenario = ScenarioHost.Run(
+                ScenarioHost.Trigger("account", "postcreate", "", "<CrmAction Type='Nothing' />"),
+                "<create entity='account'><string name='name'>Contoso</string></create>");
+
+            Assert.Empty(scenario.All("account"));
+            Assert.Contains("aborted: There is an error in XML document", scenario.Output());
+        }
+
+        [Fact]
         public void DeleteSeesThePreImage()
         {
             var scenario = ScenarioHost.Run(
