@@ -174,6 +174,18 @@ namespace SL.Crm2013Sdk.CrmOrganizationService
         [EnumMember] BigInt = 18
     }
 
+    /// <summary>
+    /// Which parts of an entity's metadata a RetrieveEntity or RetrieveAllEntities returns.
+    /// </summary>
+    [Flags]
+    [DataContract(Namespace = "http://schemas.microsoft.com/xrm/2011/Metadata")]
+    public enum EntityFilters
+    {
+        [EnumMember] Entity = 1,
+        [EnumMember] Attributes = 2,
+        [EnumMember] Relationships = 8
+    }
+
     [DataContract(Namespace = "http://schemas.microsoft.com/xrm/2011/Contracts")]
     public class LocalizedLabel
     {
@@ -227,10 +239,13 @@ namespace SL.Crm2013Sdk.CrmOrganizationService
         public BooleanManagedProperty IsCustomizable { get; set; }
 
         [DataMember]
-        public AttributeMetadata[] Attributes { get; set; }
+        public bool? CanTriggerWorkflow { get; set; }
 
         [DataMember]
-        public ManyToManyRelationshipMetadata[] ManyToManyRelationships { get; set; }
+        public ObservableCollection<AttributeMetadata> Attributes { get; set; }
+
+        [DataMember]
+        public ObservableCollection<ManyToManyRelationshipMetadata> ManyToManyRelationships { get; set; }
     }
 
     [DataContract(Namespace = "http://schemas.microsoft.com/xrm/2011/Metadata")]
@@ -247,9 +262,6 @@ namespace SL.Crm2013Sdk.CrmOrganizationService
 
         [DataMember]
         public string AttributeOf { get; set; }
-
-        [DataMember]
-        public bool? CanTriggerWorkflow { get; set; }
 
         [DataMember]
         public bool? IsValidForCreate { get; set; }
@@ -456,6 +468,7 @@ namespace SL.Crm2013Sdk.CrmOrganizationService
     [KnownType(typeof(Money))]
     [KnownType(typeof(AliasedValue))]
     [KnownType(typeof(QueryExpression))]
+    [KnownType(typeof(EntityFilters))]
     [KnownType(typeof(EntityMetadata))]
     [KnownType(typeof(EntityMetadata[]))]
     [KnownType(typeof(ObservableCollection<EntityMetadata>))]

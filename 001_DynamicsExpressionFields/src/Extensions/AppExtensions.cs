@@ -20,6 +20,7 @@ using DynamicsExpressionFields.Views;
 using SL.Crm2013Sdk;
 using SL.Crm2013Sdk.Utilities;
 using DynamicsExpressionFields.Script;
+using Interpreter = DynamicExpresso.Interpreter;
 
 namespace DynamicsExpressionFields.Extensions
 {
@@ -49,7 +50,7 @@ namespace DynamicsExpressionFields.Extensions
         /// and the variable names are rewritten with '_'. For example, "#p2[1] + #p3" is evaluated
         /// as "_p2_1 + _p3".
         /// </summary>
-        public static object CsharpEval(string expression, List<Tuple<string, object>> values)
+        public static object CsharpEval(this string expression, List<Tuple<string, object>> values)
         {
             var interp = new Interpreter();
             var science = expression.Replace("#", "_");
@@ -169,7 +170,7 @@ namespace DynamicsExpressionFields.Extensions
         /// decimal, and Lookup and OptionSet give CrmComplexObject instances. Any other type gives
         /// an empty string.
         /// </summary>
-        public static object GetDefaultObject(CrmRuleReturnType type)
+        public static object GetDefaultObject(this CrmRuleReturnType type)
         {
             switch (type)
             {
@@ -330,7 +331,7 @@ namespace DynamicsExpressionFields.Extensions
         /// CrmFieldTrigger), then the stored rules in XML order. For that trigger type, a stored
         /// list of three rules loads as five.
         /// </summary>
-        public static List<CrmRule> DeserializeRules(string xml, FieldTriggerDefinition.TriggerType type)
+        public static List<CrmRule> DeserializeRules(this string xml, FieldTriggerDefinition.TriggerType type)
         {
             var actions = new List<CrmRule>();
             StringReader reader = new StringReader(xml);
@@ -363,7 +364,7 @@ namespace DynamicsExpressionFields.Extensions
             return writer.ToString();
         }
 
-        public static List<CrmAction> DeserializeActions(string xml)
+        public static List<CrmAction> DeserializeActions(this string xml)
         {
             var actions = new List<CrmAction>();
             StringReader reader = new StringReader(xml);
@@ -433,7 +434,7 @@ namespace DynamicsExpressionFields.Extensions
         /// name. For example, a link-entity named contact with alias "c" that holds attribute
         /// fullname gives ("contact", "fullname", "c.fullname", n, "").
         /// </summary>
-        public static List<Tuple<string, string, string, int, string>> ProcessFetchXml(string xml)
+        public static List<Tuple<string, string, string, int, string>> ProcessFetchXml(this string xml)
         {
             var attributes = new List<Tuple<string, string, string, int, string>>();
 
@@ -1485,7 +1486,7 @@ namespace DynamicsExpressionFields.Extensions
         /// <summary>
         /// The active and inactive states each get their own flat colour.
         /// </summary>
-        public static Brush GetTriggerBrush(bool isActive)
+        public static Brush GetTriggerBrush(this bool isActive)
         {
             if (isActive)
             {
@@ -1549,7 +1550,7 @@ namespace DynamicsExpressionFields.Extensions
         /// Each trigger is wrapped in an XportObject before serializing. DeserializeXport reads
         /// back the same list type.
         /// </summary>
-        public static string ExportTriggers(List<FieldTrigger> triggers)
+        public static string ExportTriggers(this List<FieldTrigger> triggers)
         {
             var xports = new List<XportObject>();
             foreach (var t in triggers)
@@ -1568,7 +1569,7 @@ namespace DynamicsExpressionFields.Extensions
         /// Any deserialization error gives an empty list rather than an exception. Every imported
         /// item is given the same command.
         /// </summary>
-        public static List<XportObject> DeserializeXport(string xml, Commanding.IRaisableCommand command)
+        public static List<XportObject> DeserializeXport(this string xml, Commanding.IRaisableCommand command)
         {
             try
             {
@@ -1680,7 +1681,7 @@ namespace DynamicsExpressionFields.Extensions
         /// <summary>
         /// Types with no icon give null.
         /// </summary>
-        public static BitmapImage GetMessageIcon(CrmMessageType type)
+        public static BitmapImage GetMessageIcon(this CrmMessageType type)
         {
             switch (type)
             {
@@ -1833,7 +1834,7 @@ namespace DynamicsExpressionFields.Extensions
             {
 
                 if (((CrmComplexObject)obj).Type == CrmComplexType.EntityReference) return CrmRuleReturnType.Lookup;
-                if (((CrmComplexObject)obj).Type == CrmComplexType.OptionSetValue) return CrmRuleReturnType.OptionSet;
+                if (((CrmComplexObject)obj).Type == CrmComplexType.OptionSet) return CrmRuleReturnType.OptionSet;
             }
             else
             {

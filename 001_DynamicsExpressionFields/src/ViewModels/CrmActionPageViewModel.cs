@@ -750,14 +750,14 @@ namespace DynamicsExpressionFields.ViewModels
         {
             var ex = new List<FieldExpression>();
             // Attributes of type Uniqueidentifier or without a type get no expression. Attributes
-            // whose return type is Other are skipped as well.
+            // whose return type is None are skipped as well.
             foreach (var attributeMetadata in
                 Attributes.Where(a => a.AttributeType != null && a.AttributeType.Value != AttributeTypeCode.Uniqueidentifier))
             {
                 var returnType = attributeMetadata.ToCrmRuleReturnType();
                 var expression = string.Empty;
 
-                if (returnType != CrmRuleReturnType.Other)
+                if (returnType != CrmRuleReturnType.None)
                 {
                     if (LoadExpressions != null)
                     {

@@ -7,7 +7,6 @@ using DynamicsExpressionFields.DataModels;
 using DynamicsExpressionFields.Extensions;
 using DynamicsExpressionFields.Statics;
 using SL.Crm2013Sdk.CrmOrganizationService;
-using SL.Crm2013Sdk.Extensions;
 using SL.Crm2013Sdk.Utilities;
 using SDKOrganizationRequest=SL.Crm2013Sdk.CrmOrganizationService.OrganizationRequest;
 using System.Collections.ObjectModel;

@@ -7,7 +7,6 @@ using System.Windows;
 using DynamicsExpressionFields.Commanding;
 using DynamicsExpressionFields.DataModels;
 using DynamicsExpressionFields.Extensions;
-using DynamicsExpressionFields.HelperClasses;
 using DynamicsExpressionFields.Views;
 using System.ComponentModel;
 using System.Windows.Controls;

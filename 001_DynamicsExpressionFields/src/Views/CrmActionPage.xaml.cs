@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using DynamicsExpressionFields.Commanding.CommandFactory;
+using DynamicsExpressionFields.Commanding;
 using DynamicsExpressionFields.DataModels;
-using DynamicsExpressionFields.ModalDialog;
 using DynamicsExpressionFields.Statics;
 using DynamicsExpressionFields.ViewModels;
 using SL.Crm2013Sdk.CrmOrganizationService;

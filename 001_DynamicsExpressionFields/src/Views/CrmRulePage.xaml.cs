@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using DynamicsExpressionFields.Commanding.CommandFactory;
+using DynamicsExpressionFields.Commanding;
 using DynamicsExpressionFields.DataModels;
 using DynamicsExpressionFields.Extensions;
 using DynamicsExpressionFields.ViewModels;
@@ -93,7 +93,7 @@ namespace DynamicsExpressionFields.Views
                     if (sgrid != null)
                         sgrid.Visibility = Visibility.Collapsed;
                 }
-                else if (sgrid != null && (e.Row.DataContext as CrmRuleParam).Value is CrmComplexObject && ((e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject).Type == CrmComplexType.Entity)
+                else if (sgrid != null && (e.Row.DataContext as CrmRuleParam).Value is CrmComplexObject && ((e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject).Type == CrmComplexType.EntityReference)
                 {
                     sgrid.ItemsSource = new List<CrmComplexObject> { (e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject };
                     sgrid.Visibility = Visibility.Visible;

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using DynamicsExpressionFields.Commanding.CommandFactory;
+using DynamicsExpressionFields.Commanding;
 using DynamicsExpressionFields.DataModels;
 using DynamicsExpressionFields.ViewModels;
 
