@@ -73,7 +73,7 @@ namespace DynamicsExpressionFields.Views
 
         /// <summary>
         /// The details template is expected to hold exactly two DataGrids: the entity-reference
-        /// grid first, the entity grid second. Any other child count leaves both grids untouched.
+        /// grid first, the option-set grid second. Any other child count leaves both grids untouched.
         /// </summary>
         private void DataGridOnLoadingDetailsRow(object sender, DataGridRowDetailsEventArgs e)
         {
@@ -84,7 +84,7 @@ namespace DynamicsExpressionFields.Views
                 var egrid = ele.Children[0] as DataGrid;
                 var sgrid = ele.Children[1] as DataGrid;
                 // Only CrmComplexObject values get a details grid. An EntityReference shows the
-                // first grid and an Entity shows the second, each bound to a one-item list holding
+                // first grid and an option set shows the second, each bound to a one-item list holding
                 // that value.
                 if (egrid != null && (e.Row.DataContext as CrmRuleParam).Value is CrmComplexObject && ((e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject).Type == CrmComplexType.EntityReference)
                 {
@@ -93,7 +93,7 @@ namespace DynamicsExpressionFields.Views
                     if (sgrid != null)
                         sgrid.Visibility = Visibility.Collapsed;
                 }
-                else if (sgrid != null && (e.Row.DataContext as CrmRuleParam).Value is CrmComplexObject && ((e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject).Type == CrmComplexType.EntityReference)
+                else if (sgrid != null && (e.Row.DataContext as CrmRuleParam).Value is CrmComplexObject && ((e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject).Type == CrmComplexType.OptionSet)
                 {
                     sgrid.ItemsSource = new List<CrmComplexObject> { (e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject };
                     sgrid.Visibility = Visibility.Visible;

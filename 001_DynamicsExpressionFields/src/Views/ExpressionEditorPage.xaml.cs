@@ -56,7 +56,7 @@ namespace DynamicsExpressionFields.Views
         }
 
         /// <summary>
-        /// Expects a two-grid details template, entity reference first and entity second. Only the
+        /// Expects a two-grid details template, entity reference first and option set second. Only the
         /// grid that matches the CrmComplexObject's type is shown.
         /// </summary>
         private void DataGridOnLoadingDetailsRow(object sender, DataGridRowDetailsEventArgs e)
@@ -74,7 +74,7 @@ namespace DynamicsExpressionFields.Views
                     if (sgrid != null)
                         sgrid.Visibility = Visibility.Collapsed;
                 }
-                else if (sgrid != null && (e.Row.DataContext as CrmRuleParam).Value is CrmComplexObject && ((e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject).Type == CrmComplexType.EntityReference)
+                else if (sgrid != null && (e.Row.DataContext as CrmRuleParam).Value is CrmComplexObject && ((e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject).Type == CrmComplexType.OptionSet)
                 {
                     sgrid.ItemsSource = new System.Collections.Generic.List<CrmComplexObject> { (e.Row.DataContext as CrmRuleParam).Value as CrmComplexObject };
                     sgrid.Visibility = Visibility.Visible;
