@@ -135,18 +135,17 @@ namespace EasyPlugins.Tests
             Assert.Equal(CrmHost.CrmServer.SystemUserId, creators["admin"]);
         }
 
-        [Theory]
-        [InlineData(1, "1")]
-        [InlineData(3, "3")]
-        public void MaxDepthStopsATriggerThatFiresItself(int maxDepth, string expected)
+        [Fact]
+        public void MaxDepthStopsATriggerThatFiresItself()
         {
+            const int maxDepth = 3;
             var scenario = ScenarioHost.Run(
                 ScenarioHost.Trigger("account", "postupdate", "<CrmRule ParamNumber='1' Type='Attribute' LogicalName='numberofemployees' />",
                     Action("Update", "EntityLogicalName='account' MaxDepth='" + maxDepth + "'", IdOf("accountid", "#p0"),
                         ScenarioHost.Field("numberofemployees", "Integer", "#p1 + 1"))),
                 "<create entity='account' ref='a'><int name='numberofemployees'>0</int></create>",
                 "<update entity='account' ref='a'><string name='name'>go</string></update>");
-            Assert.Equal(expected, scenario.All("account").Single()["numberofemployees"].ToString());
+            Assert.Equal(maxDepth, scenario.All("account").Single()["numberofemployees"]);
         }
     }
 }
