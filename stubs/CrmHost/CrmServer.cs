@@ -148,6 +148,15 @@ namespace CrmHost
             return record != null && record.Contains(nameAttribute) ? Convert.ToString(record[nameAttribute]) : reference.Name;
         }
 
+        /// <summary>
+        /// Lookups come back with the name of the record they point to, as the platform gives them.
+        /// </summary>
+        public object Named(object value)
+        {
+            var reference = value as EntityReference;
+            return reference == null ? value : new EntityReference(reference.LogicalName, reference.Id) { Name = NameOf(reference) };
+        }
+
         #endregion
 
         #region Pipeline
@@ -201,7 +210,7 @@ namespace CrmHost
                     record[attribute.Key] = attribute.Value;
                 }
                 Store(record);
-                Log.Add(string.Format("{0}updated {1}", Indent(depth), Describe(Copy(target, new ColumnSet(target.Attributes.Keys.Where(k => k != idAttribute).ToArray())))));
+                Log.Add(string.Format("{0}updated {1}", Indent(depth), Describe(target)));
                 RunStep(new SynchronousPostUpdateStep(), "Update", 40, target.LogicalName, target.Id, target, preImage, Copy(record, null), userId, depth, false);
                 var postImage = Copy(record, null);
                 _asyncSteps.Enqueue(delegate { RunStep(new AsynchronousPostUpdateStep(), "Update", 40, target.LogicalName, target.Id, target, preImage, postImage, userId, depth, true); });

@@ -127,7 +127,7 @@ namespace CrmHost
             foreach (var attribute in allMain ? row.Main.Attributes.Select(a => a.Key) : entityElement.Elements("attribute").Select(a => a.Attribute("name").Value))
             {
                 var element = entityElement.Elements("attribute").FirstOrDefault(a => a.Attribute("name").Value == attribute);
-                var value = Named(Value(row.Main, attribute));
+                var value = _server.Named(Value(row.Main, attribute));
                 if (value == null)
                 {
                     continue;
@@ -154,7 +154,7 @@ namespace CrmHost
                 foreach (var attribute in names)
                 {
                     var element = link.Item1.Elements("attribute").FirstOrDefault(a => a.Attribute("name").Value == attribute);
-                    var value = Named(Value(linked, attribute));
+                    var value = _server.Named(Value(linked, attribute));
                     if (value == null)
                     {
                         continue;
@@ -164,12 +164,6 @@ namespace CrmHost
                 }
             }
             return entity;
-        }
-
-        private object Named(object value)
-        {
-            var reference = value as EntityReference;
-            return reference == null ? value : new EntityReference(reference.LogicalName, reference.Id) { Name = _server.NameOf(reference) };
         }
 
         private static object Value(Entity entity, string attribute)

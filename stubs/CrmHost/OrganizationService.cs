@@ -154,18 +154,11 @@ namespace CrmHost
             return reference.LogicalName == entityName && reference.Id == id;
         }
 
-        /// <summary>
-        /// Lookups come back with the name of the record they point to, as the platform gives them.
-        /// </summary>
         private Entity Named(Entity entity)
         {
             foreach (var key in entity.Attributes.Keys.ToList())
             {
-                var reference = entity[key] as EntityReference;
-                if (reference != null)
-                {
-                    entity[key] = new EntityReference(reference.LogicalName, reference.Id) { Name = _server.NameOf(reference) };
-                }
+                entity[key] = _server.Named(entity[key]);
             }
             return entity;
         }
