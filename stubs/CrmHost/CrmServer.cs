@@ -33,6 +33,7 @@ namespace CrmHost
         private List<BulkDeleteJob> _jobs = new List<BulkDeleteJob>();
         private readonly Queue<Action> _asyncSteps = new Queue<Action>();
         private int _nextId;
+        private DateTime _lastCreatedOn;
 
         /// <summary>
         /// Entity metadata as the scenario gives it; entities not listed have no option sets.
@@ -67,6 +68,16 @@ namespace CrmHost
         {
             _nextId++;
             return new Guid(string.Format("00000000-0000-0000-0000-{0:D12}", _nextId));
+        }
+
+        /// <summary>
+        /// The time of a create, later than the one before it so that creation order holds.
+        /// </summary>
+        private DateTime NewCreatedOn()
+        {
+            var now = DateTime.UtcNow;
+            _lastCreatedOn = now > _lastCreatedOn ? now : _lastCreatedOn.AddTicks(1);
+            return _lastCreatedOn;
         }
 
         public static string PrimaryIdAttribute(string entityName)
@@ -183,6 +194,14 @@ namespace CrmHost
                 var record = Copy(target, null);
                 record[PrimaryIdAttribute(record.LogicalName)] = record.Id;
                 record["createdby"] = new EntityReference("systemuser", userId);
+                if (!record.Contains("statecode"))
+                {
+                    record["statecode"] = new OptionSetValue(0);
+                }
+                if (!record.Contains("createdon"))
+                {
+                    record["createdon"] = NewCreatedOn();
+                }
                 Store(record);
                 Log.Add(string.Format("{0}created {1}", Indent(depth), Describe(record)));
                 RunStep(new SynchronousPostCreateStep(), "Create", 40, target.LogicalName, target.Id, target, null, Copy(record, null), userId, depth, false);
