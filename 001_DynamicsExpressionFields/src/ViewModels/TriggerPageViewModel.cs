@@ -300,9 +300,21 @@ namespace DynamicsExpressionFields.ViewModels
                 {
                     var types = new List<CrmRuleReturnType>();
 
-                    foreach (var pair in page.ViewModel.AttributesTypes)
+                    if (page.ViewModel.AttributesTypes != null)
                     {
-                        types.AddRange(pair.Value.Select(crmRuleReturnType => crmRuleReturnType.Value));
+                        // One return type per entry of Attributes, in FetchXml order, as the edit
+                        // path records them.
+                        foreach (var tuple in page.ViewModel.Attributes)
+                        {
+                            if (string.IsNullOrWhiteSpace(tuple.Item5))
+                            {
+                                types.Add(page.ViewModel.AttributesTypes[tuple.Item1][tuple.Item2]);
+                            }
+                            else
+                            {
+                                types.Add(CrmRuleReturnType.Number);
+                            }
+                        }
                     }
 
                     var rule = new CrmRule
@@ -357,7 +369,7 @@ namespace DynamicsExpressionFields.ViewModels
                                        LogicalName = page.ViewModel.SelectedAttribute.LogicalName,
                                        ReturnType = page.ViewModel.ReturnType,
                                        ReturnCount = 1,
-                                       ParamNumber = Trigger.Rules.Max(r => r.ParamNumber) + 1
+                                       ParamNumber = Trigger.Rules.Count > 0 ? Trigger.Rules.Max(r => r.ParamNumber) + 1: 2
                                    };
 
                     var crmRules = new List<CrmRule>();
@@ -396,7 +408,7 @@ namespace DynamicsExpressionFields.ViewModels
                                        Expression = page.ViewModel.Expression,
                                        ReturnType = page.ViewModel.ReturnType,
                                        ReturnCount = 1,
-                                       ParamNumber = Trigger.Rules.Max(r => r.ParamNumber) + 1
+                                       ParamNumber = Trigger.Rules.Count > 0 ? Trigger.Rules.Max(r => r.ParamNumber) + 1: 2
                                    };
 
                     var crmRules = new List<CrmRule>();
@@ -628,6 +640,7 @@ namespace DynamicsExpressionFields.ViewModels
                                   if (win.DialogResult == true && win.DialogResult.HasValue)
                                   {
                                       var action = page.ViewModel.ToAction();
+                                      action.Order = Trigger.Actions.Count > 0 ? Trigger.Actions.Max(a => a.Order) + 1 : 0;
 
                                       var actions = new List<CrmAction>();
                                       actions.AddRange(Trigger.Actions);
@@ -661,6 +674,7 @@ namespace DynamicsExpressionFields.ViewModels
                 if (win.DialogResult == true && win.DialogResult.HasValue)
                 {
                     var action = page.ViewModel.ToAction();
+                    action.Order = Trigger.Actions.Count > 0 ? Trigger.Actions.Max(a => a.Order) + 1 : 0;
 
                     var actions = new List<CrmAction>();
                     actions.AddRange(Trigger.Actions);
@@ -694,6 +708,7 @@ namespace DynamicsExpressionFields.ViewModels
                 if (win.DialogResult == true && win.DialogResult.HasValue)
                 {
                     var action = page.ViewModel.ToAction();
+                    action.Order = Trigger.Actions.Count > 0 ? Trigger.Actions.Max(a => a.Order) + 1 : 0;
 
                     var actions = new List<CrmAction>();
                     actions.AddRange(Trigger.Actions);
@@ -727,6 +742,7 @@ namespace DynamicsExpressionFields.ViewModels
                 if (win.DialogResult == true && win.DialogResult.HasValue)
                 {
                     var action = page.ViewModel.ToAction();
+                    action.Order = Trigger.Actions.Count > 0 ? Trigger.Actions.Max(a => a.Order) + 1 : 0;
 
                     var actions = new List<CrmAction>();
                     actions.AddRange(Trigger.Actions);
@@ -760,6 +776,7 @@ namespace DynamicsExpressionFields.ViewModels
                 if (win.DialogResult == true && win.DialogResult.HasValue)
                 {
                     var action = page.ViewModel.ToAction();
+                    action.Order = Trigger.Actions.Count > 0 ? Trigger.Actions.Max(a => a.Order) + 1 : 0;
 
                     var actions = new List<CrmAction>();
                     actions.AddRange(Trigger.Actions);
@@ -794,6 +811,7 @@ namespace DynamicsExpressionFields.ViewModels
                 if (win.DialogResult == true && win.DialogResult.HasValue)
                 {
                     var action = page.ViewModel.ToAction();
+                    action.Order = Trigger.Actions.Count > 0 ? Trigger.Actions.Max(a => a.Order) + 1 : 0;
 
                     var actions = new List<CrmAction>();
                     actions.AddRange(Trigger.Actions);
@@ -827,6 +845,7 @@ namespace DynamicsExpressionFields.ViewModels
                 if (win.DialogResult == true && win.DialogResult.HasValue)
                 {
                     var action = page.ViewModel.ToAction();
+                    action.Order = Trigger.Actions.Count > 0 ? Trigger.Actions.Max(a => a.Order) + 1 : 0;
 
                     var actions = new List<CrmAction>();
                     actions.AddRange(Trigger.Actions);
@@ -946,6 +965,7 @@ namespace DynamicsExpressionFields.ViewModels
                         SelectedAction.ExpressionId = newAction.ExpressionId;
                         SelectedAction.ForEachParamNumber = newAction.ForEachParamNumber;
                         SelectedAction.MaxDepth = newAction.MaxDepth;
+                        SelectedAction.AsAdmin = page.ViewModel.AsAdmin;
 
                         var actions = new List<CrmAction>();
                         actions.AddRange(Trigger.Actions);
@@ -997,6 +1017,7 @@ namespace DynamicsExpressionFields.ViewModels
                         SelectedAction.ExpressionId = newAction.ExpressionId;
                         SelectedAction.ForEachParamNumber = newAction.ForEachParamNumber;
                         SelectedAction.MaxDepth = newAction.MaxDepth;
+                        SelectedAction.AsAdmin = page.ViewModel.AsAdmin;
 
                         var actions = new List<CrmAction>();
                         actions.AddRange(Trigger.Actions);
@@ -1052,6 +1073,7 @@ namespace DynamicsExpressionFields.ViewModels
                         SelectedAction.ExpressionId = newAction.ExpressionId;
                         SelectedAction.ForEachParamNumber = newAction.ForEachParamNumber;
                         SelectedAction.MaxDepth = newAction.MaxDepth;
+                        SelectedAction.AsAdmin = page.ViewModel.AsAdmin;
 
                         var actions = new List<CrmAction>();
                         actions.AddRange(Trigger.Actions);
@@ -1102,9 +1124,12 @@ namespace DynamicsExpressionFields.ViewModels
                     {
                         var newAction = page.ViewModel.ToAction();
                         SelectedAction.EntityLogicalName = newAction.EntityLogicalName;
+                        SelectedAction.RelationshipLogicalName = newAction.RelationshipLogicalName;
+                        SelectedAction.FieldExpressions = newAction.FieldExpressions;
                         SelectedAction.ExpressionId = newAction.ExpressionId;
                         SelectedAction.ForEachParamNumber = newAction.ForEachParamNumber;
                         SelectedAction.MaxDepth = newAction.MaxDepth;
+                        SelectedAction.AsAdmin = page.ViewModel.AsAdmin;
 
                         var actions = new List<CrmAction>();
                         actions.AddRange(Trigger.Actions);
@@ -1156,6 +1181,7 @@ namespace DynamicsExpressionFields.ViewModels
                         SelectedAction.ForEachParamNumber = newAction.ForEachParamNumber;
                         SelectedAction.ConditionExpression = newAction.ConditionExpression;
                         SelectedAction.MaxDepth = newAction.MaxDepth;
+                        SelectedAction.AsAdmin = page.ViewModel.AsAdmin;
 
                         var actions = new List<CrmAction>();
                         actions.AddRange(Trigger.Actions);
@@ -1209,6 +1235,7 @@ namespace DynamicsExpressionFields.ViewModels
                         SelectedAction.ExpressionId = newAction.ExpressionId;
                         SelectedAction.ForEachParamNumber = newAction.ForEachParamNumber;
                         SelectedAction.MaxDepth = newAction.MaxDepth;
+                        SelectedAction.AsAdmin = page.ViewModel.AsAdmin;
 
                         var actions = new List<CrmAction>();
                         actions.AddRange(Trigger.Actions);
