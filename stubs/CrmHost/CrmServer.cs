@@ -204,9 +204,8 @@ namespace CrmHost
                 }
                 Store(record);
                 Log.Add(string.Format("{0}created {1}", Indent(depth), Describe(record)));
-                RunStep(new SynchronousPostCreateStep(), "Create", 40, target.LogicalName, target.Id, target, null, Copy(record, null), userId, depth, false);
-                var postImage = Copy(record, null);
-                _asyncSteps.Enqueue(delegate { RunStep(new AsynchronousPostCreateStep(), "Create", 40, target.LogicalName, target.Id, target, null, postImage, userId, depth, true); });
+                RunStep(new SynchronousPostCreateStep(), "Create", 40, target.LogicalName, target.Id, target, null, record, userId, depth, false);
+                _asyncSteps.Enqueue(delegate { RunStep(new AsynchronousPostCreateStep(), "Create", 40, target.LogicalName, target.Id, target, null, record, userId, depth, true); });
             });
             return target.Id;
         }
@@ -219,7 +218,7 @@ namespace CrmHost
             {
                 target.Id = (Guid)target[idAttribute];
             }
-            var preImage = Copy(Get(target.LogicalName, target.Id), null);
+            var preImage = Get(target.LogicalName, target.Id);
             Transaction(delegate
             {
                 RunStep(new SynchronousPreUpdateStep(), "Update", 20, target.LogicalName, target.Id, target, preImage, null, userId, depth, false);
@@ -230,15 +229,14 @@ namespace CrmHost
                 }
                 Store(record);
                 Log.Add(string.Format("{0}updated {1}", Indent(depth), Describe(target)));
-                RunStep(new SynchronousPostUpdateStep(), "Update", 40, target.LogicalName, target.Id, target, preImage, Copy(record, null), userId, depth, false);
-                var postImage = Copy(record, null);
-                _asyncSteps.Enqueue(delegate { RunStep(new AsynchronousPostUpdateStep(), "Update", 40, target.LogicalName, target.Id, target, preImage, postImage, userId, depth, true); });
+                RunStep(new SynchronousPostUpdateStep(), "Update", 40, target.LogicalName, target.Id, target, preImage, record, userId, depth, false);
+                _asyncSteps.Enqueue(delegate { RunStep(new AsynchronousPostUpdateStep(), "Update", 40, target.LogicalName, target.Id, target, preImage, record, userId, depth, true); });
             });
         }
 
         public void Delete(string entityName, Guid id, Guid userId, int depth)
         {
-            var preImage = Copy(Get(entityName, id), null);
+            var preImage = Get(entityName, id);
             var target = new EntityReference(entityName, id);
             Transaction(delegate
             {
@@ -282,6 +280,10 @@ namespace CrmHost
             }
         }
 
+        /// <summary>
+        /// Stored records are replaced, never changed in place, so the images are the stored
+        /// records themselves; each step gets its own copies.
+        /// </summary>
         private void RunStep(IPlugin step, string message, int stage, string entityName, Guid id, object target, Entity preImage, Entity postImage, Guid userId, int depth, bool asynchronous)
         {
             var context = new PluginContext(message, stage, asynchronous ? 2 : 0, entityName, id, userId, depth);
