@@ -536,7 +536,7 @@ namespace SL.Crm2013Sdk.Utilities
             // These activity types use "activityid" as their primary key instead of name plus
             // "id". The lookup is case-sensitive and does not lower-case its input, so "Email"
             // gives "Emailid".
-            var specials = new[] { "email", "task", "phonecall", "fax", "letter", "appointment", "serviceactivity", "campaignresponse" };
+            var specials = new[] { "email", "task", "phonecall", "fax", "letter", "appointment", "serviceappointment", "campaignresponse" };
             // For any other name the result is the name with "id" appended, for example "account"
             // gives "accountid". The name is not checked against the type code list.
             return specials.Contains(entityName) ? "activityid" : entityName + "id";

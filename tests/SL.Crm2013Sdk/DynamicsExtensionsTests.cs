@@ -103,6 +103,7 @@ namespace SL.Crm2013Sdk.Tests
             Assert.Equal(-1, DynamicsExtensions.GetObjectTypeCode("ep_fieldtrigger"));
             Assert.Equal(string.Empty, DynamicsExtensions.GetObjectName(99999));
             Assert.Equal("activityid", DynamicsExtensions.GetPrimaryIdAttributeName("email"));
+            Assert.Equal("activityid", DynamicsExtensions.GetPrimaryIdAttributeName("serviceappointment"));
             Assert.Equal("accountid", DynamicsExtensions.GetPrimaryIdAttributeName("account"));
         }
     }

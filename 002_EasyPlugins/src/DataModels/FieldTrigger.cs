@@ -45,42 +45,42 @@ namespace EasyPlugins.DataModels
             get { return _preCreate; }
             // Every event and mode flag setter rebuilds Events. A value assigned to Events
             // directly is overwritten by the next flag change.
-            set { _preCreate = value; OnNotifyPropertyChanged("SyncPreCreate"); UpdateEvents(); }
+            set { _preCreate = value; OnNotifyPropertyChanged("PreCreate"); UpdateEvents(); }
         }
 
 
         public bool PostCreate
         {
             get { return _postCreate; }
-            set { _postCreate = value; OnNotifyPropertyChanged("SyncPostCreate"); UpdateEvents(); }
+            set { _postCreate = value; OnNotifyPropertyChanged("PostCreate"); UpdateEvents(); }
         }
 
 
         public bool PreUpdate
         {
             get { return _preUpdate; }
-            set { _preUpdate = value; OnNotifyPropertyChanged("SyncPreUpdate"); UpdateEvents(); }
+            set { _preUpdate = value; OnNotifyPropertyChanged("PreUpdate"); UpdateEvents(); }
         }
 
 
         public bool PostUpdate
         {
             get { return _postUpdate; }
-            set { _postUpdate = value; OnNotifyPropertyChanged("SyncPostUpdate"); UpdateEvents(); }
+            set { _postUpdate = value; OnNotifyPropertyChanged("PostUpdate"); UpdateEvents(); }
         }
 
 
         public bool PreDelete
         {
             get { return _preDelete; }
-            set { _preDelete = value; OnNotifyPropertyChanged("SyncPreDelete"); UpdateEvents(); }
+            set { _preDelete = value; OnNotifyPropertyChanged("PreDelete"); UpdateEvents(); }
         }
 
 
         public bool PostDelete
         {
             get { return _postDelete; }
-            set { _postDelete = value; OnNotifyPropertyChanged("SyncPostDelete"); UpdateEvents(); }
+            set { _postDelete = value; OnNotifyPropertyChanged("PostDelete"); UpdateEvents(); }
         }
 
 

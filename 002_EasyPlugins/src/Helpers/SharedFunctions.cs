@@ -1,6 +1,7 @@
 namespace EasyPlugins.Helpers
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using Microsoft.Xrm.Sdk;
@@ -39,7 +40,7 @@ namespace EasyPlugins.Helpers
                         "fax",
                         "letter",
                         "appointment",
-                        "serviceactivity",
+                        "serviceappointment",
                         "campaignresponse" };
             return activities.Contains(entityName) ? "activityid" : entityName + "id";
         }
@@ -446,8 +447,7 @@ namespace EasyPlugins.Helpers
                                     RelatedEntities = new EntityReferenceCollection { ent.Attributes["att2"] as EntityReference }
                                 };
                                 // Only a self-referencing relationship, where both sides are the
-                                // same entity, needs PrimaryEntityRole, and only that path honours
-                                // AsAdmin. The other path always runs as the calling user.
+                                // same entity, needs PrimaryEntityRole. Both paths honour AsAdmin.
                                 if (request.Target.LogicalName == request.RelatedEntities.First().LogicalName)
                                 {
                                     request.Relationship.PrimaryEntityRole = EntityRole.Referenced;
@@ -459,6 +459,10 @@ namespace EasyPlugins.Helpers
                                     {
                                         service.Execute(request);
                                     }
+                                }
+                                else if (action.AsAdmin)
+                                {
+                                    adminService.Execute(request);
                                 }
                                 else
                                 {
@@ -483,10 +487,9 @@ namespace EasyPlugins.Helpers
                                 {
                                     // For self-referencing relationships the disassociation is
                                     // sent once per role, so the link is removed whichever side it
-                                    // was recorded on. The first call always runs as the calling
-                                    // user.
+                                    // was recorded on.
                                     request.Relationship.PrimaryEntityRole = EntityRole.Referenced;
-                                    service.Execute(request);
+                                    (action.AsAdmin ? adminService : service).Execute(request);
                                     request.Relationship.PrimaryEntityRole = EntityRole.Referencing;
                                     if (action.AsAdmin)
                                     {
@@ -496,6 +499,10 @@ namespace EasyPlugins.Helpers
                                     {
                                         service.Execute(request);
                                     }
+                                }
+                                else if (action.AsAdmin)
+                                {
+                                    adminService.Execute(request);
                                 }
                                 else
                                 {
@@ -561,11 +568,12 @@ namespace EasyPlugins.Helpers
                                         };
 
             #region Cache Rule Option Sets
-            // The option-set cache is static and shared across executions. Labels are read from
+            // The option-set cache is static and shared across executions, concurrent ones too,
+            // so entries are added with TryAdd. Labels are read from
             // metadata once per entity name and are not refreshed while the cache lives.
             if (Statics.OptionSetCache == null)
             {
-                Statics.OptionSetCache = new Dictionary<string, Dictionary<string, List<Tuple<int, string>>>>();
+                Statics.OptionSetCache = new ConcurrentDictionary<string, Dictionary<string, List<Tuple<int, string>>>>();
             }
             // Scheduled triggers have no target record, so the entity name is forced to "None".
             // This mutates the trigger object the caller passed in. "None" is also the cache key
@@ -585,7 +593,7 @@ namespace EasyPlugins.Helpers
                     // referenced by request rules are cached.
                     if (fieldTrigger.Entity != "None")
                     {
-                        Statics.OptionSetCache.Add(fieldTrigger.Entity, adminService.GetOptionsValues(fieldTrigger.Entity));
+                        Statics.OptionSetCache.TryAdd(fieldTrigger.Entity, adminService.GetOptionsValues(fieldTrigger.Entity));
                     };
                     foreach (var rule in fieldTrigger.Rules.Where(r => r.AttributesReturnTypes != null && r.AttributesReturnTypes.Contains(CrmRuleReturnType.OptionSet)))
                     {
@@ -597,7 +605,7 @@ namespace EasyPlugins.Helpers
                                 Tuple<string, string, string, int> tuple = tuples[i];
                                 if (tuple.Item1 != null && !Statics.OptionSetCache.ContainsKey(tuple.Item1))
                                 {
-                                    Statics.OptionSetCache.Add(tuple.Item1, adminService.GetOptionsValues(tuple.Item1));
+                                    Statics.OptionSetCache.TryAdd(tuple.Item1, adminService.GetOptionsValues(tuple.Item1));
                                 }                                      
                             }
                         }
@@ -762,7 +770,7 @@ namespace EasyPlugins.Helpers
                                             int code = ((OptionSetValue)firstRow[h]).Value;
                                             if (!Statics.OptionSetCache.ContainsKey(tuples[h].Item1))
                                             {
-                                                Statics.OptionSetCache.Add(tuples[h].Item1, adminService.GetOptionsValues(tuples[h].Item1));
+                                                Statics.OptionSetCache.TryAdd(tuples[h].Item1, adminService.GetOptionsValues(tuples[h].Item1));
                                             }                                            
                                             List<Tuple<int, string>> keyValues = Statics.OptionSetCache[tuples[h].Item1].ContainsKey(tuples[h].Item2) ? Statics.OptionSetCache[tuples[h].Item1][tuples[h].Item2] : null;
                                             var item = keyValues == null ? null : keyValues.FirstOrDefault(o => o.Item1 == code);
@@ -810,7 +818,7 @@ namespace EasyPlugins.Helpers
                                             int code = ((OptionSetValue)lastRow[h]).Value;
                                             if (!Statics.OptionSetCache.ContainsKey(tuples[h].Item1))
                                             {
-                                                Statics.OptionSetCache.Add(tuples[h].Item1, adminService.GetOptionsValues(tuples[h].Item1));
+                                                Statics.OptionSetCache.TryAdd(tuples[h].Item1, adminService.GetOptionsValues(tuples[h].Item1));
                                             }                                            
                                             List<Tuple<int, string>> keyValues = Statics.OptionSetCache[tuples[h].Item1].ContainsKey(tuples[h].Item2) ? Statics.OptionSetCache[tuples[h].Item1][tuples[h].Item2] : null;
                                             var item = keyValues == null ? null : keyValues.FirstOrDefault(o => o.Item1 == code);
@@ -864,7 +872,7 @@ namespace EasyPlugins.Helpers
                                                 int code = ((OptionSetValue)rows.Skip(h).First()[i]).Value;
                                                 if (!Statics.OptionSetCache.ContainsKey(tuples[i].Item1))
                                                 {
-                                                    Statics.OptionSetCache.Add(tuples[i].Item1, adminService.GetOptionsValues(tuples[i].Item1));
+                                                    Statics.OptionSetCache.TryAdd(tuples[i].Item1, adminService.GetOptionsValues(tuples[i].Item1));
                                                 }                                                
                                                 List<Tuple<int, string>> keyValues = Statics.OptionSetCache[tuples[i].Item1].ContainsKey(tuples[i].Item2) ? Statics.OptionSetCache[tuples[i].Item1][tuples[i].Item2] : null;
                                                 var item = keyValues == null ? null : keyValues.FirstOrDefault(o => o.Item1 == code);

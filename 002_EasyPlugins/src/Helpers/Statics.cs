@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace EasyPlugins.Helpers
@@ -11,7 +12,7 @@ namespace EasyPlugins.Helpers
         /// <summary>
         /// Option-set labels per entity name, then per attribute: code and label.
         /// </summary>
-        public static Dictionary<string, Dictionary<string, List<Tuple<int, string>>>> OptionSetCache { get; set; }
+        public static ConcurrentDictionary<string, Dictionary<string, List<Tuple<int, string>>>> OptionSetCache = new ConcurrentDictionary<string, Dictionary<string, List<Tuple<int, string>>>>();
 
         /// <summary>
         /// When false, saving a scheduled trigger neither plans nor fires it.
