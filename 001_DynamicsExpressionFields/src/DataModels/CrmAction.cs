@@ -91,8 +91,7 @@ namespace DynamicsExpressionFields.DataModels
                 AttributeTypeCode = SL.Crm2013Sdk.CrmOrganizationService.AttributeTypeCode.Boolean,
                 Expression = "true"
             };
-            // The created command is not stored, so TestCommand stays null after construction.
-            CommandFactory.CreateCommand("", TestCommandExecute);
+            TestCommand = CommandFactory.CreateCommand("", TestCommandExecute);
         }
     }
 }

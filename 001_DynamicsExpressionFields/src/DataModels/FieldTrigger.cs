@@ -300,14 +300,15 @@ namespace DynamicsExpressionFields.DataModels
         }
 
         /// <summary>
-        /// Builds a trigger from stored rule and action XML. The type is only handed to rule
-        /// deserialization; TriggerType itself is not assigned and keeps its default value.
+        /// Builds a trigger from stored rule and action XML, with its stored order and type.
         /// </summary>
         public FieldTrigger(Guid crmId, string xmlRules, string xmlActions, int order, FieldTriggerDefinition.TriggerType type)
         {
             Rules = xmlRules.DeserializeRules(type);
             Actions = xmlActions.DeserializeActions();
             CrmId = crmId;
+            Order = order;
+            TriggerType = type;
         }
         public FieldTrigger(FieldTriggerDefinition.TriggerType type)
         {

@@ -84,7 +84,7 @@ namespace DynamicsExpressionFields.DataModels
             set
             {
                 _entityIsBusinessEnabled = value;
-                OnNotifyPropertyChanged("EntityIsBusinessEnabled");
+                OnNotifyPropertyChanged("CanTriggerWorkflow");
             }
         }
 

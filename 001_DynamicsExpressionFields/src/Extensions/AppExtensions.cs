@@ -575,7 +575,7 @@ namespace DynamicsExpressionFields.Extensions
         public static List<int> ExtractForEachParams(this IEnumerable<string> expression, IEnumerable<CrmRule> rules)
         {
             List<int> keys = new List<int>();
-            Regex regex = new Regex(@"\#p(?<param>\d*)", RegexOptions.IgnoreCase & RegexOptions.Singleline & RegexOptions.Compiled);
+            Regex regex = new Regex(@"\#p(?<param>\d*)", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
             var matches = regex.Matches(string.Join("\n", expression));
 
             foreach (Match m in matches)
@@ -611,7 +611,7 @@ namespace DynamicsExpressionFields.Extensions
         public static List<int> ExtractUsedParams(this IEnumerable<string> expression)
         {
             List<int> keys = new List<int>();
-            Regex regex = new Regex(@"\#p(?<param>\d*)", RegexOptions.IgnoreCase & RegexOptions.Singleline & RegexOptions.Compiled);
+            Regex regex = new Regex(@"\#p(?<param>\d*)", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
             var matches = regex.Matches(string.Join("\n", expression));
 
             foreach (Match m in matches)
@@ -637,7 +637,7 @@ namespace DynamicsExpressionFields.Extensions
         public static List<Tuple<int, int>> ExtractUsedParamsInExpression(this string expression)
         {
             List<Tuple<int, int>> keys = new List<Tuple<int, int>>();
-            Regex regex = new Regex(@"\#p(?<param>\d*)(?<index>\[\d*\])*", RegexOptions.IgnoreCase & RegexOptions.Singleline & RegexOptions.Compiled);
+            Regex regex = new Regex(@"\#p(?<param>\d*)(?<index>\[\d*\])*", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
             var matches = regex.Matches(string.Join("\n", expression));
 
             foreach (Match m in matches)
@@ -874,7 +874,7 @@ namespace DynamicsExpressionFields.Extensions
             var preSyncUpdate = types.FirstOrDefault(t => t.Name == "EasyPlugins.SynchronousPreUpdateStep");
 
 
-            entity.Attributes.Add(new KeyValuePair<string, object> { Key = "primaryobjecttypecode", Value = entity });
+            entity.Attributes.Add(new KeyValuePair<string, object> { Key = "primaryobjecttypecode", Value = item.Entity.LogicalName });
             entity.Attributes.Add(new KeyValuePair<string, object> { Key = "customizationlevel", Value = new OptionSetValue { Value = 0 } });
             entity.Attributes.Add(new KeyValuePair<string, object> { Key = "iscustomprocessingstepallowed", Value = true });
             entity.Attributes.Add(new KeyValuePair<string, object> { Key = "availability", Value = new OptionSetValue { Value = 2 } });
@@ -883,31 +883,31 @@ namespace DynamicsExpressionFields.Extensions
             switch (item.Name)
             {
                 case "CustomPlugins.AsynchronousPostCreateStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = postASyncCreate.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
                 case "CustomPlugins.AsynchronousPostDeleteStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = postASyncDelete.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
                 case "CustomPlugins.AsynchronousPostUpdateStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = postASyncUpdate.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
                 case "CustomPlugins.SynchronousPostCreateStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = postSyncCreate.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
                 case "CustomPlugins.SynchronousPostDeleteStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = postSyncDelete.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
                 case "CustomPlugins.SynchronousPostUpdateStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = postSyncUpdate.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
                 case "CustomPlugins.SynchronousPreCreateStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = preSyncCreate.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
                 case "CustomPlugins.SynchronousPreDeleteStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = preSyncDelete.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
                 case "CustomPlugins.SynchronousPreUpdateStep":
-                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "plugintype", Id = preSyncUpdate.Id } });
+                    entity.Attributes.Add(new KeyValuePair<string, object> { Key = "sdkmessageid", Value = new EntityReference { LogicalName = "sdkmessage", Id = item.MessageId } });
                     break;
             }
 

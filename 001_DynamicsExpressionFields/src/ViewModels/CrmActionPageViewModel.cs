@@ -139,9 +139,10 @@ namespace DynamicsExpressionFields.ViewModels
 
                 if (_selectedEntity == null)
                 {
-                    // Clears the list in place. The Attributes setter is not called, so no
-                    // notification is raised and the expressions are not rebuilt.
-                    Attributes.Clear();
+                    // Clears the list in place, when there is one. The Attributes setter is not
+                    // called, so no notification is raised and the expressions are not rebuilt.
+                    if (Attributes != null)
+                        Attributes.Clear();
                 }
                 else
                 {
@@ -325,7 +326,8 @@ namespace DynamicsExpressionFields.ViewModels
                 // The match is a case-sensitive substring test on the logical name. The filtered
                 // list holds the same FieldExpression objects as _allExpressions, so edits made
                 // while filtered still reach ToAction.
-                Expressions = string.IsNullOrWhiteSpace(FilterText)
+                // Before any attribute list has loaded there is nothing to filter.
+                Expressions = string.IsNullOrWhiteSpace(FilterText) || _allExpressions == null
                     ? _allExpressions
                     : _allExpressions.Where(e => e.AttributeLogicalName.Contains(FilterText)).ToList();
             }
@@ -348,6 +350,7 @@ namespace DynamicsExpressionFields.ViewModels
             {
                 _selectedRelationship = value;
                 OnNotifyPropertyChanged("SelectedRelationship");
+                ValidateCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -532,15 +535,19 @@ namespace DynamicsExpressionFields.ViewModels
 
                     // Builds both lists in one pass. Each status is paired with the state it
                     // belongs to; for example, status 2 under state 1 becomes (2, label, 1).
-                    foreach (var state in stateAttribute.OptionSet.Options)
+                    // An entity without state and status attributes gives empty lists.
+                    if (stateAttribute != null && statusAttribute != null)
                     {
-                        statesList.Add(new Tuple<int, string>(state.Value.Value, state.Label.UserLocalizedLabel.Label));
-
-                        foreach (var statusOptions in statusAttribute.OptionSet.Options.Cast<StatusOptionMetadata>()
-                            .Where(o => o.State == state.Value.Value))
+                        foreach (var state in stateAttribute.OptionSet.Options)
                         {
-                            _tempStatusList.Add(new Tuple<int, string, int>(statusOptions.Value.Value,
-                                statusOptions.Label.UserLocalizedLabel.Label, (int) (state.Value.Value)));
+                            statesList.Add(new Tuple<int, string>(state.Value.Value, state.Label.UserLocalizedLabel.Label));
+
+                            foreach (var statusOptions in statusAttribute.OptionSet.Options.Cast<StatusOptionMetadata>()
+                                .Where(o => o.State == state.Value.Value))
+                            {
+                                _tempStatusList.Add(new Tuple<int, string, int>(statusOptions.Value.Value,
+                                    statusOptions.Label.UserLocalizedLabel.Label, (int) (state.Value.Value)));
+                            }
                         }
                     }
 
@@ -556,9 +563,10 @@ namespace DynamicsExpressionFields.ViewModels
                         SelectedState = loadState != null
                             ? StatesList.FirstOrDefault(s => s.Item1.ToString() == loadState.Expression)
                             : null;
-                        StatusList = _tempStatusList.Where(s => s.Item3 == _selectedState.Item1).ToList();
+                        // A saved state that is absent or no longer offered leaves no status to pick.
+                        StatusList = _selectedState == null ? null : _tempStatusList.Where(s => s.Item3 == _selectedState.Item1).ToList();
                         var loadStatus = LoadExpressions.FirstOrDefault(r => r.AttributeLogicalName == "statuscode");
-                        SelectedStatus = loadStatus != null
+                        SelectedStatus = loadStatus != null && StatusList != null
                             ? StatusList.FirstOrDefault(s => s.Item1.ToString() == loadStatus.Expression)
                             : null;
 
@@ -714,9 +722,13 @@ namespace DynamicsExpressionFields.ViewModels
             
             if (foreachParams.Count == 1)
             {
-                // With no ForEach parameter found, the previous value stays, which is -1 from the
-                // constructor on the first run.
                 ForEarchParamNumber = foreachParams[0];
+            }
+            else
+            {
+                // With no ForEach parameter found, -1 replaces any number that an earlier check
+                // found.
+                ForEarchParamNumber = -1;
             }
 
 

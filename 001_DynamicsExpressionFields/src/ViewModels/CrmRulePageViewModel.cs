@@ -62,7 +62,7 @@ namespace DynamicsExpressionFields.ViewModels
                                 string.IsNullOrEmpty(a.AttributeOf)).OrderBy(a => a.LogicalName)
                                        : entityMetadata.Attributes.Where(
                         a => a.IsValidForRead != null && (bool)a.IsValidForRead &&
-                                string.IsNullOrEmpty(a.AttributeOf)).OrderBy(a => a.DisplayName.UserLocalizedLabel.Label))
+                                string.IsNullOrEmpty(a.AttributeOf)).OrderBy(a => a.DisplayName.UserLocalizedLabel == null ? a.LogicalName : a.DisplayName.UserLocalizedLabel.Label))
                 };
 
                 Entity = _entity;
@@ -222,6 +222,7 @@ namespace DynamicsExpressionFields.ViewModels
         private void InitReturnTypes()
         {
             AttributesTypes = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, CrmRuleReturnType>>();
+            _typedEntities = new System.Collections.Generic.List<string>();
 
             foreach (var attribute in Attributes)
             {
@@ -237,9 +238,10 @@ namespace DynamicsExpressionFields.ViewModels
         }
 
         /// <summary>
-        /// Picks the first entity that still has an attribute typed None and requests its metadata.
-        /// The callback calls back here, so two entities mean two round trips before the dialog
-        /// closes with true.
+        /// Picks the first entity that still has an attribute typed None and whose metadata has not
+        /// been read yet, and requests its metadata. An attribute that metadata types None stays
+        /// None. The callback calls back here, so two entities mean two round trips before the
+        /// dialog closes with true.
         /// </summary>
         private void GetReturnTypes()
         {
@@ -252,7 +254,7 @@ namespace DynamicsExpressionFields.ViewModels
 
             foreach (var key in AttributesTypes.Keys)
             {
-                if (AttributesTypes[key].Values.Count(t => t == CrmRuleReturnType.None) > 0)
+                if (!_typedEntities.Contains(key) && AttributesTypes[key].Values.Count(t => t == CrmRuleReturnType.None) > 0)
                 {
                     call = key;
                     break;
@@ -315,6 +317,7 @@ namespace DynamicsExpressionFields.ViewModels
                     return;
                 }
 
+                _typedEntities.Add(entityName);
                 GetReturnTypes();
             });
         }
@@ -588,7 +591,7 @@ namespace DynamicsExpressionFields.ViewModels
                                 string.IsNullOrEmpty(a.AttributeOf)).OrderBy(a => a.LogicalName)
                                        : Entity.Attributes.Where(
                         a => a.IsValidForRead != null && (bool)a.IsValidForRead &&
-                                string.IsNullOrEmpty(a.AttributeOf)).OrderBy(a => a.DisplayName.UserLocalizedLabel.Label))
+                                string.IsNullOrEmpty(a.AttributeOf)).OrderBy(a => a.DisplayName.UserLocalizedLabel == null ? a.LogicalName : a.DisplayName.UserLocalizedLabel.Label))
                 };
 
                 Entity = newEntity;
@@ -651,6 +654,8 @@ namespace DynamicsExpressionFields.ViewModels
         public System.Collections.Generic.List<Tuple<string, string, string, int, string>> Attributes { get; set; }//entityName, logicalName, alias, linked entity, linked alias
 
         public System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, CrmRuleReturnType>> AttributesTypes { get; set; }//entityName, logicalName, retrun type
+
+        private System.Collections.Generic.List<string> _typedEntities;//entities whose metadata gave the types, None included
         #endregion
 
         #region INPC

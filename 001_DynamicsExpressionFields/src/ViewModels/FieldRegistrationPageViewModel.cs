@@ -170,6 +170,7 @@ namespace DynamicsExpressionFields.ViewModels
 
         private EntityCollection _tempCollection;
         private List<FieldTrigger> _tempTriggers;
+        private bool _pluginsFixDeclined;
 
         public Guid CurrentSolutionId
         {
@@ -369,6 +370,7 @@ namespace DynamicsExpressionFields.ViewModels
                 // Only readable attributes, sorted by logical name, replace the selected entity's
                 // attribute list.
                 SelectedEntity.Attributes = new ObservableCollection<AttributeMetadata>(metadata.Attributes.Where(a => a.IsValidForRead != null && a.IsValidForRead.Value).OrderBy(a => a.LogicalName));
+                IsBusy = false;
             });
         }
 
@@ -400,7 +402,7 @@ namespace DynamicsExpressionFields.ViewModels
                     win1.Closed += new EventHandler(upgradeWindow_Closed);
                     win1.Show();
                 }
-                else if (PluginsNeedsFix())
+                else if (!_pluginsFixDeclined && PluginsNeedsFix())
                 {
                     MyWindow win2 = new MyWindow() { Height = 160, Width = 400, Title = "Info" };
                     win2.Content = new UiMessage(CrmMessageType.Warning, "Your plugins configuration have to be fixed.\nDo you want to continue ?", "Fix", "Cancel", win2);
@@ -626,6 +628,10 @@ namespace DynamicsExpressionFields.ViewModels
         {
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
+                List<object> ls = result.AsyncState as List<object>;
+                if (ls == null)
+                    return;
+                ((IOrganizationService)ls[0]).EndExecute(result);
                 RetrieveAllTriggersCommand.Execute(null);
             });
         }
@@ -1350,6 +1356,8 @@ namespace DynamicsExpressionFields.ViewModels
                 }
                 else
                 {
+                    // Declining the fix loads the triggers without asking again.
+                    _pluginsFixDeclined = true;
                     RetrieveAllTriggersCommand.Execute(null);
                 }
             }

@@ -417,6 +417,7 @@ namespace DynamicsExpressionFields.ViewModels
 
                     Trigger.Rules = crmRules;
                     SelectedRule = null;
+                    UpdateRulesUtilisation();
                 }
             };
 
@@ -467,6 +468,7 @@ namespace DynamicsExpressionFields.ViewModels
 
                         Trigger.Rules = rules;
                         SelectedRule = null;
+                        UpdateRulesUtilisation();
                     }
                 };
 
@@ -578,6 +580,8 @@ namespace DynamicsExpressionFields.ViewModels
 
                         var rule = new CrmRule
                         {
+                            AttributeState = AttributeState.After,
+                            ReturnCount = 1,
                             Type = CrmRuleType.Calculated,
                             Expression = page.ViewModel.Expression,
                             ParamNumber = SelectedRule.ParamNumber,
@@ -1688,12 +1692,12 @@ namespace DynamicsExpressionFields.ViewModels
                     }
                 }
 
-                // The AsAdmin check scans only ExpressionId, and it expects each param referenced
-                // there to exist among Trigger.Rules. Abort actions are exempt.
+                // The AsAdmin check scans only ExpressionId; a param referenced there that is not
+                // among Trigger.Rules is skipped. Abort actions are exempt.
                 foreach (var usedParam in new List<string> { action.ExpressionId.Expression }.ExtractUsedParams())
                 {
                     var rule = Trigger.Rules.FirstOrDefault(r => (usedParam == r.ParamNumber) && r.ParamNumber > 0);
-                    if (rule.AsAdmin && action.Type != CrmActionType.Abort && action.AsAdmin == false)
+                    if (rule != null && rule.AsAdmin && action.Type != CrmActionType.Abort && action.AsAdmin == false)
                     {
                         if (warnAsAdmin.ContainsKey(rule.ParamNumber))
                         {

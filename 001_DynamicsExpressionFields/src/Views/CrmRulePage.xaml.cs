@@ -100,6 +100,14 @@ namespace DynamicsExpressionFields.Views
                     if (egrid != null)
                         egrid.Visibility = Visibility.Collapsed;
                 }
+                else
+                {
+                    // Any other value shows neither grid, so a reused row keeps no stale details.
+                    if (egrid != null)
+                        egrid.Visibility = Visibility.Collapsed;
+                    if (sgrid != null)
+                        sgrid.Visibility = Visibility.Collapsed;
+                }
             }
         }
     }

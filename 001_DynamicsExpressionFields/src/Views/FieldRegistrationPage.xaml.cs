@@ -81,8 +81,10 @@ namespace DynamicsExpressionFields.Views
                 return;
 
             // Right-clicking selects the row's trigger first, so the menu commands act on the
-            // trigger that was clicked.
-            e.Row.MouseRightButtonDown += new MouseButtonEventHandler((o, args) => ViewModel.SelectedTrigger = trigger);
+            // trigger that was clicked. A reused row keeps one handler, which reads its current
+            // trigger.
+            e.Row.MouseRightButtonDown -= DataGridRow_OnMouseRightButtonDown;
+            e.Row.MouseRightButtonDown += DataGridRow_OnMouseRightButtonDown;
 
             // The row background shows whether the trigger is active.
             e.Row.Background = trigger.Active.GetTriggerBrush();
@@ -145,6 +147,11 @@ namespace DynamicsExpressionFields.Views
                            }));
 
             ContextMenuService.SetContextMenu(e.Row, contextMenu);
+        }
+
+        private void DataGridRow_OnMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            ViewModel.SelectedTrigger = ((DataGridRow)sender).DataContext as FieldTrigger;
         }
 
         /// <summary>
