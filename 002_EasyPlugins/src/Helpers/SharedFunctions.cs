@@ -569,8 +569,8 @@ namespace EasyPlugins.Helpers
 
             #region Cache Rule Option Sets
             // The option-set cache is static and shared across executions, concurrent ones too,
-            // so entries are added with TryAdd. Labels are read from
-            // metadata once per entity name and are not refreshed while the cache lives.
+            // so entries are added with TryAdd. Labels are read from metadata once per entity
+            // name and are not refreshed while the cache lives.
             if (Statics.OptionSetCache == null)
             {
                 Statics.OptionSetCache = new ConcurrentDictionary<string, Dictionary<string, List<Tuple<int, string>>>>();
