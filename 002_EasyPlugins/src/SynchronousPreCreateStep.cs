@@ -22,9 +22,9 @@ namespace EasyPlugins
 			try
 			{
 				var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
-				var facotry = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
-				var organizationService = facotry.CreateOrganizationService(context.UserId); //service to create and so on, under user account
-				var crmService = facotry.CreateOrganizationService(null); //service to send triggers, under admin account
+				var factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
+				var organizationService = factory.CreateOrganizationService(context.UserId); //service to create and so on, under user account
+				var crmService = factory.CreateOrganizationService(null); //service to send triggers, under admin account
 
 				//run logic
                 if (context.PrimaryEntityName == EasyPlugins.Helpers.FieldTriggerDefinition.EntityName ||

@@ -577,7 +577,7 @@ namespace EasyPlugins.Helpers
             }
             // Scheduled triggers have no target record, so the entity name is forced to "None".
             // This mutates the trigger object the caller passed in. "None" is also the cache key
-            // that line 513 checks.
+            // that the check below uses.
             if (fieldTrigger.TriggerType == FieldTriggerDefinition.TriggerTypes.Scheduled)
             {
                 fieldTrigger.Entity = "None";
@@ -617,16 +617,15 @@ namespace EasyPlugins.Helpers
             #region Simple Attribute Rules
             foreach (var rule in fieldTrigger.Rules.Where(r => r.Type == CrmRuleType.Attribute))
             {
-                var tmp = rule;
                 object returnValueElm = null;
                 object attribute = null;
-                if (tmp.AttributeState == AttributeState.Before)
+                if (rule.AttributeState == AttributeState.Before)
                 {
-                    attribute = (preImage != null && preImage.Contains(tmp.LogicalName)) ? preImage[tmp.LogicalName] : null;
+                    attribute = (preImage != null && preImage.Contains(rule.LogicalName)) ? preImage[rule.LogicalName] : null;
                 }
                 else
                 {
-                    attribute = (postImage != null && postImage.Contains(tmp.LogicalName)) ? postImage[tmp.LogicalName] : null;
+                    attribute = (postImage != null && postImage.Contains(rule.LogicalName)) ? postImage[rule.LogicalName] : null;
                 }
                 // An absent attribute is replaced by an empty complex object only for option-set
                 // and lookup rules. Other return types stay null.
@@ -765,7 +764,7 @@ namespace EasyPlugins.Helpers
                                 {
                                     if (rule.AttributesReturnTypes[h] == CrmRuleReturnType.OptionSet)
                                     {
-                                        if (firstRow[h] != null && firstRow[h] != null && firstRow[h] is OptionSetValue)
+                                        if (firstRow[h] != null && firstRow[h] is OptionSetValue)
                                         {
                                             int code = ((OptionSetValue)firstRow[h]).Value;
                                             if (!Statics.OptionSetCache.ContainsKey(tuples[h].Item1))
@@ -813,7 +812,7 @@ namespace EasyPlugins.Helpers
                                 {
                                     if (rule.AttributesReturnTypes[h] == CrmRuleReturnType.OptionSet)
                                     {
-                                        if (lastRow[h] != null && lastRow[h] != null && lastRow[h] is OptionSetValue)
+                                        if (lastRow[h] != null && lastRow[h] is OptionSetValue)
                                         {
                                             int code = ((OptionSetValue)lastRow[h]).Value;
                                             if (!Statics.OptionSetCache.ContainsKey(tuples[h].Item1))
@@ -1007,7 +1006,7 @@ namespace EasyPlugins.Helpers
         public static List<Entity> CreateEntities(this CrmAction action, Dictionary<string, object> rulesValues, IOrganizationService service)
         {
             List<Entity> returnValue = new List<Entity>();
-            Regex expceptionReplaceRegex = new Regex(@"_p(?<index1>\d+)\[(?<index2>\d+)\]", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture | RegexOptions.IgnorePatternWhitespace);
+            Regex indexReplaceRegex = new Regex(@"_p(?<index1>\d+)\[(?<index2>\d+)\]", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture | RegexOptions.IgnorePatternWhitespace);
             Regex arrayReplaceRegex = null;
             // ForEachParamNumber is -1 when the action has no loop.
             var forEachLoop = (action.ForEachParamNumber > -1);
@@ -1026,9 +1025,9 @@ namespace EasyPlugins.Helpers
             // any other rule makes this cast throw.
             List<object[]> objForEach = forEachLoop ? (rulesValues.ContainsKey(forEachParam)) ? ((IEnumerable<object[]>)rulesValues[forEachParam]).ToList() : new List<object[]>() : null;
 
-            int cout = forEachLoop ? objForEach.Count() : 1;
+            int count = forEachLoop ? objForEach.Count() : 1;
 
-            for (int i = 0; i < cout; i++)
+            for (int i = 0; i < count; i++)
             {
                 var interpreter = new Script.Interpreter();
                 if (forEachLoop)
@@ -1051,7 +1050,7 @@ namespace EasyPlugins.Helpers
                 {
                     condition = arrayReplaceRegex.Replace(condition, "_p" + action.ForEachParamNumber + @"_${index2}_"+ i + "");
                 }
-                condition = expceptionReplaceRegex.Replace(condition, "_p${index1}_${index2}");
+                condition = indexReplaceRegex.Replace(condition, "_p${index1}_${index2}");
                 // Empty string literals are rewritten as String.Empty, both double-quoted and
                 // single-quoted forms. The loop repeats until none remain, so runs such as """"
                 // are fully replaced.
@@ -1072,37 +1071,30 @@ namespace EasyPlugins.Helpers
                     switch (action.Type)
                     {
                         case CrmActionType.Create:
-                            var action1 = ((CrmAction)action);
-                            expressions.AddRange(action1.FieldExpressions); 
+                            expressions.AddRange(action.FieldExpressions); 
                             break;
                         case CrmActionType.Update:
-                            var action2 = ((CrmAction)action);
-                            expressions.AddRange(action2.FieldExpressions);                           
+                            expressions.AddRange(action.FieldExpressions);                           
                             // For Update, the id expression is added after the fields. For Delete,
                             // Abort and SetState it is the only or the first expression, which
                             // ProcessTrigger depends on when it reads the first attribute.
-                            expressions.Add(action2.ExpressionId);
+                            expressions.Add(action.ExpressionId);
                             break;
                         case CrmActionType.Delete:
-                            var action3 = ((CrmAction)action);
-                            expressions.Add(action3.ExpressionId);
+                            expressions.Add(action.ExpressionId);
                             break;
                         case CrmActionType.Associate:
-                            var action4 = ((CrmAction)action);
-                            expressions.AddRange(action4.FieldExpressions);
+                            expressions.AddRange(action.FieldExpressions);
                             break;
                         case CrmActionType.Disassociate:
-                            var action5 = ((CrmAction)action);
-                            expressions.AddRange(action5.FieldExpressions);
+                            expressions.AddRange(action.FieldExpressions);
                             break;
                         case CrmActionType.Abort:
-                            var action6 = ((CrmAction)action);
-                            expressions.Add(action6.ExpressionId);
+                            expressions.Add(action.ExpressionId);
                             break;
                         case CrmActionType.SetState:
-                            var action7 = ((CrmAction)action);
-                            expressions.Add(action7.ExpressionId);
-                            expressions.AddRange(action7.FieldExpressions);
+                            expressions.Add(action.ExpressionId);
+                            expressions.AddRange(action.FieldExpressions);
                             break;
                         default:
                             break;
@@ -1115,18 +1107,18 @@ namespace EasyPlugins.Helpers
 
                     foreach (var fe in expressions)
                     {
-                        var interpreter1 = new Script.Interpreter();
+                        var expressionInterpreter = new Script.Interpreter();
                         if (forEachLoop)
                         {
-                            interpreter1.SetVariable(forEachParamReplace, objForEach[i]);
+                            expressionInterpreter.SetVariable(forEachParamReplace, objForEach[i]);
                             foreach (var kvp in rulesValues.Where(r => r.Key.StartsWith(forEachParam + "_")))
                             {
-                                interpreter1.SetVariable(kvp.Key.Replace("#", "_"), UnboxValue(kvp.Value));
+                                expressionInterpreter.SetVariable(kvp.Key.Replace("#", "_"), UnboxValue(kvp.Value));
                             }
                         }
                         foreach (var kvp in rulesValues.Where(r => r.Key != forEachParam))
                         {
-                            interpreter1.SetVariable(kvp.Key.Replace("#", "_"), UnboxValue(kvp.Value));
+                            expressionInterpreter.SetVariable(kvp.Key.Replace("#", "_"), UnboxValue(kvp.Value));
                         }
 
                         string expression = fe.Expression.Replace("#", "_");
@@ -1134,14 +1126,14 @@ namespace EasyPlugins.Helpers
                         {
                             expression = arrayReplaceRegex.Replace(expression, "_p" + action.ForEachParamNumber + @"_${index2}_" + i + "");
                         }
-                        expression = expceptionReplaceRegex.Replace(expression, "_p${index1}_${index2}");
+                        expression = indexReplaceRegex.Replace(expression, "_p${index1}_${index2}");
 
-                        var outcome1 = interpreter1.Eval(String.Format("{0}", expression));
-                        var convertedOutcome1 = fe.ConvertValue(outcome1, service);
+                        var expressionOutcome = expressionInterpreter.Eval(String.Format("{0}", expression));
+                        var convertedExpressionOutcome = fe.ConvertValue(expressionOutcome, service);
 
                         // A conversion that yields null leaves the attribute out entirely. For
                         // Update this keeps the field unchanged rather than clearing it.
-                        if (convertedOutcome1 != null)
+                        if (convertedExpressionOutcome != null)
                         {
                             // Associate and Disassociate store their two references under the
                             // fixed keys att1 and att2, so the first expression is always the
@@ -1149,7 +1141,7 @@ namespace EasyPlugins.Helpers
                             // attribute name, which for these actions holds an entity name.
                             if (noAttributeKey.Contains(action.Type))
                             {
-                                EntityReference rel = (EntityReference)convertedOutcome1;
+                                EntityReference rel = (EntityReference)convertedExpressionOutcome;
                                 if (string.IsNullOrWhiteSpace(rel.LogicalName))
                                 {
                                     rel.LogicalName = fe.AttributeLogicalName;
@@ -1157,18 +1149,18 @@ namespace EasyPlugins.Helpers
 
                                 if (fe == expressions.First())
                                 {
-                                    entity.Attributes.Add("att1", convertedOutcome1);
+                                    entity.Attributes.Add("att1", convertedExpressionOutcome);
                                 }
                                 else
                                 {
-                                    entity.Attributes.Add("att2", convertedOutcome1);
+                                    entity.Attributes.Add("att2", convertedExpressionOutcome);
                                 }
                             }
                             else
                             {
                                 // Add throws if two expressions target the same attribute, and
                                 // that exception is not caught here.
-                                entity.Attributes.Add(fe.AttributeLogicalName, convertedOutcome1);
+                                entity.Attributes.Add(fe.AttributeLogicalName, convertedExpressionOutcome);
                             }
                         }
                     }
@@ -1224,7 +1216,7 @@ namespace EasyPlugins.Helpers
                     // dropped. For example, "id1;bad;id2" produces two activity parties.
                     if (input is string)
                     {
-                        var returnValueN = new List<Entity>();
+                        var parties = new List<Entity>();
                         var moniker = ((string)input).Split(';');
                         foreach (string m in moniker)
                         {
@@ -1233,10 +1225,10 @@ namespace EasyPlugins.Helpers
                             {
                                 Entity partyEntity = new Entity("activityparty");
                                 partyEntity.Attributes.Add("partyid", TryLookup(id, expression.Targets, service));
-                                returnValueN.Add(partyEntity);
+                                parties.Add(partyEntity);
                             }
                         }
-                        return returnValueN.ToArray();
+                        return parties.ToArray();
                     }
                     else
                     {
@@ -1328,9 +1320,9 @@ namespace EasyPlugins.Helpers
         /// </summary>
         public static EntityCollection ExecuteFetchXml(this IOrganizationService service, string fetchXml)
         {
-            var cookie = (string) null;
+            string cookie = null;
             var pageNum = 1;
-            EntityCollection moreRecords = new EntityCollection();
+            EntityCollection allRecords = new EntityCollection();
 
             try
             {
@@ -1345,7 +1337,7 @@ namespace EasyPlugins.Helpers
 
                     var results = ((RetrieveMultipleResponse)service.Execute(fetchRequest)).EntityCollection;
 
-                    moreRecords.Entities.AddRange(results.Entities);
+                    allRecords.Entities.AddRange(results.Entities);
                     if (results.MoreRecords)
                     {
                         pageNum++;
@@ -1357,11 +1349,11 @@ namespace EasyPlugins.Helpers
                     }
                 }
 
-                return moreRecords;
+                return allRecords;
             }
             catch
             {
-                return moreRecords;
+                return allRecords;
             }
         }
 
@@ -1411,13 +1403,11 @@ namespace EasyPlugins.Helpers
 
         public static string SerializeRules(this List<CrmRule> rules)
         {
-            var soapList = rules;
-
             StringWriter writer = new StringWriter();
 
             var serializer = new XmlSerializer(typeof(List<CrmRule>));
 
-            serializer.Serialize(writer, soapList);
+            serializer.Serialize(writer, rules);
 
             writer.Close();
 
@@ -1426,13 +1416,11 @@ namespace EasyPlugins.Helpers
 
         public static string SerializeActions(this List<CrmAction> actions)
         {
-            var soapList = actions;
-
             StringWriter writer = new StringWriter();
 
             var serializer = new XmlSerializer(typeof(List<CrmAction>));
 
-            serializer.Serialize(writer, soapList);
+            serializer.Serialize(writer, actions);
 
             writer.Close();
 
@@ -1454,14 +1442,13 @@ namespace EasyPlugins.Helpers
             }
             if (image != null && image.LogicalName == FieldTriggerDefinition.EntityName)
             {
-                var localTrigger = image;
-                var triggerType = localTrigger.GetAttributeValue<int>(FieldTriggerDefinition.Columns.TriggerType);
-                var triggerActive = localTrigger.GetAttributeValue<bool>(FieldTriggerDefinition.Columns.Active);
-                var triggerIsPeriodic = localTrigger.GetAttributeValue<bool>(FieldTriggerDefinition.Columns.IsPeriodic);
-                var triggerPeriod = localTrigger.GetAttributeValue<int>(FieldTriggerDefinition.Columns.Period);
-                var triggerPeriodUnit = localTrigger.GetAttributeValue<int>(FieldTriggerDefinition.Columns.PeriodUnit);
-                var triggerStartDate = localTrigger.GetAttributeValue<DateTime>(FieldTriggerDefinition.Columns.StartDate);
-                var triggerName = localTrigger.GetAttributeValue<string>(FieldTriggerDefinition.Columns.Name);
+                var triggerType = image.GetAttributeValue<int>(FieldTriggerDefinition.Columns.TriggerType);
+                var triggerActive = image.GetAttributeValue<bool>(FieldTriggerDefinition.Columns.Active);
+                var triggerIsPeriodic = image.GetAttributeValue<bool>(FieldTriggerDefinition.Columns.IsPeriodic);
+                var triggerPeriod = image.GetAttributeValue<int>(FieldTriggerDefinition.Columns.Period);
+                var triggerPeriodUnit = image.GetAttributeValue<int>(FieldTriggerDefinition.Columns.PeriodUnit);
+                var triggerStartDate = image.GetAttributeValue<DateTime>(FieldTriggerDefinition.Columns.StartDate);
+                var triggerName = image.GetAttributeValue<string>(FieldTriggerDefinition.Columns.Name);
 
                 if (triggerType != (int)FieldTriggerDefinition.TriggerTypes.Scheduled)
                 {
@@ -1472,13 +1459,13 @@ namespace EasyPlugins.Helpers
                     case CrudOperation.Create:
                         if (sync && opeType == PluginOperationType.Post)
                         {
-                            service.CreateScheduledTriggerEntity(triggerActive, localTrigger.Id, triggerStartDate, triggerIsPeriodic, triggerPeriod, triggerPeriodUnit, triggerName);
+                            service.CreateScheduledTriggerEntity(triggerActive, image.Id, triggerStartDate, triggerIsPeriodic, triggerPeriod, triggerPeriodUnit, triggerName);
                         }
                         break;
                     case CrudOperation.Update:
                         if (sync && opeType == PluginOperationType.Post)
                         {
-                            service.UpdateScheduledTriggers(localTrigger.Id, triggerActive, triggerStartDate, triggerIsPeriodic, triggerPeriod, triggerPeriodUnit, triggerName);
+                            service.UpdateScheduledTriggers(image.Id, triggerActive, triggerStartDate, triggerIsPeriodic, triggerPeriod, triggerPeriodUnit, triggerName);
                         }
                         break;
                     case CrudOperation.Delete:
@@ -1486,7 +1473,7 @@ namespace EasyPlugins.Helpers
                         // used to find its schedule records.
                         if (sync && opeType == PluginOperationType.Pre)
                         {
-                            service.DeleteScheduledTriggers(localTrigger.Id);
+                            service.DeleteScheduledTriggers(image.Id);
                         }
                         break;
                     default:
@@ -1496,17 +1483,15 @@ namespace EasyPlugins.Helpers
 
             if (image != null && image.LogicalName == ScheduledTriggerDefinition.EntityName)
             {
-                var localTriggerEntity = image;
-
-                var active = localTriggerEntity.GetAttributeValue<bool>(ScheduledTriggerDefinition.Columns.Active);
-                var jobId = TryGuid(localTriggerEntity.GetAttributeValue<string>(ScheduledTriggerDefinition.Columns.JobId));
-                var triggerId = TryGuid(localTriggerEntity.GetAttributeValue<string>(ScheduledTriggerDefinition.Columns.TriggerId));
-                var start = localTriggerEntity.GetAttributeValue<DateTime>(ScheduledTriggerDefinition.Columns.StartDate);
-                var isperiodic = localTriggerEntity.GetAttributeValue<bool>(ScheduledTriggerDefinition.Columns.IsPeriodic);
-                var period = localTriggerEntity.GetAttributeValue<int>(ScheduledTriggerDefinition.Columns.Period);
-                var periodUnit = localTriggerEntity.GetAttributeValue<int>(ScheduledTriggerDefinition.Columns.PeriodUnit);
-                var name = localTriggerEntity.GetAttributeValue<string>(ScheduledTriggerDefinition.Columns.Name);
-                var disable = localTriggerEntity.GetAttributeValue<bool>(ScheduledTriggerDefinition.Columns.Disable);
+                var active = image.GetAttributeValue<bool>(ScheduledTriggerDefinition.Columns.Active);
+                var jobId = TryGuid(image.GetAttributeValue<string>(ScheduledTriggerDefinition.Columns.JobId));
+                var triggerId = TryGuid(image.GetAttributeValue<string>(ScheduledTriggerDefinition.Columns.TriggerId));
+                var start = image.GetAttributeValue<DateTime>(ScheduledTriggerDefinition.Columns.StartDate);
+                var isperiodic = image.GetAttributeValue<bool>(ScheduledTriggerDefinition.Columns.IsPeriodic);
+                var period = image.GetAttributeValue<int>(ScheduledTriggerDefinition.Columns.Period);
+                var periodUnit = image.GetAttributeValue<int>(ScheduledTriggerDefinition.Columns.PeriodUnit);
+                var name = image.GetAttributeValue<string>(ScheduledTriggerDefinition.Columns.Name);
+                var disable = image.GetAttributeValue<bool>(ScheduledTriggerDefinition.Columns.Disable);
                 switch (operation)
                 {
                     case CrudOperation.Create:                        
@@ -1565,8 +1550,7 @@ namespace EasyPlugins.Helpers
                                         case (int)Schedule.MONTH:
                                             nextStart = DateTime.Now.ToUniversalTime().AddMonths(period);
                                             break;
-                                        case (int)Schedule.WEEK:
-                                            // The WEEK case adds years, not weeks.
+                                        case (int)Schedule.YEAR:
                                             nextStart = DateTime.Now.ToUniversalTime().AddYears(period);
                                             break;
                                         default:
@@ -1797,13 +1781,11 @@ namespace EasyPlugins.Helpers
             QueryExpression query = new QueryExpression { EntityName = ScheduledTriggerDefinition.EntityName };
             query.Criteria.AddCondition(ScheduledTriggerDefinition.Columns.Id, ConditionOperator.Equal, scheduledTriggerId);
 
-            var converted = start;
-
             BulkDeleteRequest delete = new BulkDeleteRequest
             {
                 JobName = string.Format("EasyPlugins Scheduled Service (Trigger '{0}')", name),
                 QuerySet = new QueryExpression[] { query },
-                StartDateTime = converted.ToUniversalTime(),
+                StartDateTime = start.ToUniversalTime(),
                 CCRecipients = new Guid[0],
                 ToRecipients = new Guid[] { userId },
                 RecurrencePattern = String.Empty
@@ -1834,7 +1816,7 @@ namespace EasyPlugins.Helpers
         {
             Entity pluginImage = new Entity("sdkmessageprocessingstepimage");
             pluginImage.Attributes.Add("sdkmessageprocessingstepid", new EntityReference("sdkmessageprocessingstep", stepId));
-            pluginImage.Attributes.Add("entityalias", post ? "postImage" : "preImage");
+            pluginImage.Attributes.Add("entityalias", post ? PluginsHelper.PostImageAlias : PluginsHelper.PreImageAlias);
             pluginImage.Attributes.Add("customizationlevel", 1);
             // Image type 1 is a post-image and 0 a pre-image. The alias is "postImage" or
             // "preImage".
@@ -1863,7 +1845,7 @@ namespace EasyPlugins.Helpers
             // Stage 40 is post-operation and 20 is pre-operation. Mode 0 is synchronous and 1
             // asynchronous, and asynchronous steps are set to delete their job records
             // automatically.
-            step.Attributes.Add("stage", new OptionSetValue(post ? 40 : 20));
+            step.Attributes.Add("stage", new OptionSetValue(post ? PluginStatics.PostOperationStage : PluginStatics.PreOperationStage));
             step.Attributes.Add("customizationlevel", new OptionSetValue(1));
             step.Attributes.Add("mode", new OptionSetValue(sync ? 0 : 1));
             step.Attributes.Add("sdkmessagefilterid", null);

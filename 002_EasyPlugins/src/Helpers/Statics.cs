@@ -21,14 +21,14 @@ namespace EasyPlugins.Helpers
     }
 
     /// <summary>
-    /// Period units as the UI stores them in PeriodUnit. WEEK is the UI's "Years" (4).
+    /// Period units as the UI stores them in PeriodUnit.
     /// </summary>
     public enum Schedule
     {
         HOUR = 1,
         DAY = 2,
         MONTH = 3,
-        WEEK = 4,
+        YEAR = 4,
         MINUTE = 5
     }
 }
