@@ -59,7 +59,7 @@ namespace SL.Crm2013Sdk.Utilities
                     }
                     break;
                 case CrmType.PartyList:
-                    var ec = new ObservableCollection<Entity>();
+                    var parties = new ObservableCollection<Entity>();
                     // A party list accepts three shapes: a List<Entity> of ready-made
                     // activityparty records, a single Guid, or a List<Guid>. Any other type, such
                     // as an array or a string id, matches no branch and leaves the field
@@ -68,37 +68,37 @@ namespace SL.Crm2013Sdk.Utilities
                     {
                         //generic list - multiple
                         foreach (var party in (List<Entity>)value)
-                            ec.Add(party);
+                            parties.Add(party);
                         if (entity.Attributes.ContainsKey(attribute.ToLowerInvariant()))
                         {
                             entity[attribute.ToLowerInvariant()] =
-                               new EntityCollection { Entities = ec };
+                               new EntityCollection { Entities = parties };
                         }
                         else
                         {
                             entity.Attributes.Add(attribute.ToLowerInvariant(),
-                                new EntityCollection { Entities = ec });
+                                new EntityCollection { Entities = parties });
                         }
                     }
                     else if (value is Guid)
                     {
                         //single guid
-                        var ap = new Entity { LogicalName = "activityparty" };
+                        var party = new Entity { LogicalName = "activityparty" };
                         // Each party is built by calling SetAttribute again with the
                         // EntityReference case, so refEntity becomes the LogicalName of the
                         // party's partyid reference, and every party in one call points at the
                         // same entity type.
-                        ap.SetAttribute("partyid", CrmType.EntityReference, value, lineIndex, refEntity);
+                        party.SetAttribute("partyid", CrmType.EntityReference, value, lineIndex, refEntity);
 
                         if (entity.Attributes.ContainsKey(attribute.ToLowerInvariant()))
                         {
                             entity[attribute.ToLowerInvariant()] =
-                               new EntityCollection { Entities = new ObservableCollection<Entity> { ap } };
+                               new EntityCollection { Entities = new ObservableCollection<Entity> { party } };
                         }
                         else
                         {
                             entity.Attributes.Add(attribute.ToLowerInvariant(),
-                                new EntityCollection { Entities = new ObservableCollection<Entity> { ap } });
+                                new EntityCollection { Entities = new ObservableCollection<Entity> { party } });
                         }
 
                     }
@@ -108,15 +108,15 @@ namespace SL.Crm2013Sdk.Utilities
                         var toAdd = new EntityCollection();
                         // An empty List<Guid> still replaces the field, writing an empty
                         // collection.
-                        foreach (var gu in value as List<Guid>)
+                        foreach (var partyId in value as List<Guid>)
                         {
-                            var ap = new Entity { LogicalName = "activityparty" };
+                            var party = new Entity { LogicalName = "activityparty" };
 
                             // As in the single-Guid branch, all parties share refEntity as their
                             // reference type. A list with mixed entity types must be passed as
                             // List<Entity> instead.
-                            ap.SetAttribute("partyid", CrmType.EntityReference, gu, lineIndex, refEntity);
-                            toAdd.Entities.Add(ap);
+                            party.SetAttribute("partyid", CrmType.EntityReference, partyId, lineIndex, refEntity);
+                            toAdd.Entities.Add(party);
                         }
                         if (entity.Attributes.ContainsKey(attribute.ToLowerInvariant()))
                         {
@@ -131,18 +131,18 @@ namespace SL.Crm2013Sdk.Utilities
                     }
                     break;
                 case CrmType.OptionSet:
-                    int os;
+                    int optionValue;
                     // Option sets store the integer option value wrapped in OptionSetValue, not
                     // the label text.
-                    if (int.TryParse(value.ToString(), out os))
+                    if (int.TryParse(value.ToString(), out optionValue))
                     {
                         if (entity.Attributes.ContainsKey(attribute.ToLowerInvariant()))
                         {
-                            entity[attribute.ToLowerInvariant()] = new OptionSetValue { Value = os };
+                            entity[attribute.ToLowerInvariant()] = new OptionSetValue { Value = optionValue };
                         }
                         else
                         {
-                            entity.Attributes.Add(attribute.ToLowerInvariant(), new OptionSetValue { Value = os });
+                            entity.Attributes.Add(attribute.ToLowerInvariant(), new OptionSetValue { Value = optionValue });
                         }
                     }
                     break;
@@ -161,16 +161,16 @@ namespace SL.Crm2013Sdk.Utilities
                     }
                     break;
                 case CrmType.Double:
-                    Double doubValue;
-                    if (Double.TryParse(value.ToString(), out doubValue))
+                    Double doubleValue;
+                    if (Double.TryParse(value.ToString(), out doubleValue))
                     {
                         if (entity.Attributes.ContainsKey(attribute.ToLowerInvariant()))
                         {
-                            entity[attribute.ToLowerInvariant()] = doubValue;
+                            entity[attribute.ToLowerInvariant()] = doubleValue;
                         }
                         else
                         {
-                            entity.Attributes.Add(attribute.ToLowerInvariant(), doubValue);
+                            entity.Attributes.Add(attribute.ToLowerInvariant(), doubleValue);
                         }
                     }
                     break;
