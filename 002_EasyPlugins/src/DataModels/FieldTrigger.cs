@@ -225,9 +225,8 @@ namespace EasyPlugins.DataModels
 
         /// <summary>
         /// Flags are listed in a fixed order, then the mode is appended. For example, PreCreate and
-        /// PostUpdate in synchronous mode give "SyncPreCreate | SyncPostCreate"-free text:
-        /// "SyncPreCreate | SyncPostUpdate | Synchronous". With no flag set the result is "None |
-        /// Asynchronous".
+        /// PostUpdate in synchronous mode give "SyncPreCreate | SyncPostUpdate | Synchronous". With
+        /// no flag set the result is "None | Asynchronous".
         /// </summary>
         private void UpdateEvents()
         {
