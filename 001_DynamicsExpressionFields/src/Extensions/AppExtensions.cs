@@ -53,20 +53,20 @@ namespace DynamicsExpressionFields.Extensions
         public static object CsharpEval(this string expression, List<Tuple<string, object>> values)
         {
             var interp = new Interpreter();
-            var science = expression.Replace("#", "_");
+            var script = expression.Replace("#", "_");
 
             // Indexed references become flat names so they match the per-element variables set
             // below. For example, "_p4[0]" becomes "_p4_0".
             var regex = new Regex(@"_p(?<index1>\d+)\[(?<index2>\d+)\]", RegexOptions.Singleline & RegexOptions.Compiled);
-            science = regex.Replace(science, "_p${index1}_${index2}");
+            script = regex.Replace(script, "_p${index1}_${index2}");
 
             // Each empty string literal, in double or single quotes, is replaced by String.Empty
             // before evaluation. The loop repeats until no such pair is left in the text.
-            var containsEmptyString = science.Contains("\"\"") || science.Contains("''");
+            var containsEmptyString = script.Contains("\"\"") || script.Contains("''");
             while (containsEmptyString)
             {
-                science = science.Replace("\"\"", "String.Empty").Replace("''", "String.Empty");
-                containsEmptyString = science.Contains("\"\"") || science.Contains("''");
+                script = script.Replace("\"\"", "String.Empty").Replace("''", "String.Empty");
+                containsEmptyString = script.Contains("\"\"") || script.Contains("''");
             }
 
             foreach (var v in values)
@@ -88,7 +88,7 @@ namespace DynamicsExpressionFields.Extensions
                 interp.SetVariable(v.Item1.Replace("#", "_"), v.Item2);
             }
 
-            var value = interp.Eval(science);
+            var value = interp.Eval(script);
 
             return value;
         }
@@ -317,11 +317,11 @@ namespace DynamicsExpressionFields.Extensions
         /// </summary>
         public static string SerializeRules(this List<CrmRule> rules)
         {
-            var temp = rules.Where(r => r.Type != CrmRuleType.CurrentID && r.Type != CrmRuleType.CallingUser).ToList();
+            var storedRules = rules.Where(r => r.Type != CrmRuleType.CurrentID && r.Type != CrmRuleType.CallingUser).ToList();
 
             StringWriter writer = new StringWriter();
             XmlSerializer serializer = new XmlSerializer(typeof(List<CrmRule>));
-            serializer.Serialize(writer, temp);
+            serializer.Serialize(writer, storedRules);
             writer.Close();
             return writer.ToString();
         }
@@ -333,21 +333,21 @@ namespace DynamicsExpressionFields.Extensions
         /// </summary>
         public static List<CrmRule> DeserializeRules(this string xml, FieldTriggerDefinition.TriggerType type)
         {
-            var actions = new List<CrmRule>();
+            var rules = new List<CrmRule>();
             StringReader reader = new StringReader(xml);
             XmlSerializer serializer = new XmlSerializer(typeof(List<CrmRule>));
-            var temp = (List<CrmRule>)serializer.Deserialize(reader);
+            var storedRules = (List<CrmRule>)serializer.Deserialize(reader);
 
             if (type == FieldTriggerDefinition.TriggerType.CrmFieldTrigger)
             {
-                actions.Add(new CrmRule { ParamNumber = 0, Type = CrmRuleType.CurrentID, ReturnCount = 1, ReturnType = CrmRuleReturnType.Guid });
-                actions.Add(new CrmRule { ParamNumber = 0, Type = CrmRuleType.CallingUser, ReturnCount = 1, ReturnType = CrmRuleReturnType.Guid });
+                rules.Add(new CrmRule { ParamNumber = 0, Type = CrmRuleType.CurrentID, ReturnCount = 1, ReturnType = CrmRuleReturnType.Guid });
+                rules.Add(new CrmRule { ParamNumber = 0, Type = CrmRuleType.CallingUser, ReturnCount = 1, ReturnType = CrmRuleReturnType.Guid });
             }
 
-            actions.AddRange(temp);
+            rules.AddRange(storedRules);
 
             reader.Close();
-            return actions;
+            return rules;
         }
 
         /// <summary>
@@ -355,11 +355,9 @@ namespace DynamicsExpressionFields.Extensions
         /// </summary>
         public static string SerializeActions(this List<CrmAction> actions)
         {
-            var temp = actions;
-
             StringWriter writer = new StringWriter();
             XmlSerializer serializer = new XmlSerializer(typeof(List<CrmAction>));
-            serializer.Serialize(writer, temp);
+            serializer.Serialize(writer, actions);
             writer.Close();
             return writer.ToString();
         }
@@ -512,11 +510,10 @@ namespace DynamicsExpressionFields.Extensions
 
                 if (rule.Type == CrmRuleType.Attribute)
                 {
-                    var temp = rule;
                     fields.Add(new CrmRuleParam
                     {
-                        Code = string.Format("#p{0}", temp.ParamNumber),
-                        Display = string.Format("#p{0} ({1}.{2})", temp.ParamNumber, "Current", temp.LogicalName),
+                        Code = string.Format("#p{0}", rule.ParamNumber),
+                        Display = string.Format("#p{0} ({1}.{2})", rule.ParamNumber, "Current", rule.LogicalName),
                         Type = rule.ReturnType,
                         Param = rule.ParamNumber,
                         Index = -1,
@@ -525,11 +522,10 @@ namespace DynamicsExpressionFields.Extensions
 
                 if (rule.Type == CrmRuleType.Calculated)
                 {
-                    var temp = rule;
                     fields.Add(new CrmRuleParam
                     {
-                        Code = string.Format("#p{0}", temp.ParamNumber),
-                        Display = string.Format("#p{0} (Calculated)", temp.ParamNumber),
+                        Code = string.Format("#p{0}", rule.ParamNumber),
+                        Display = string.Format("#p{0} (Calculated)", rule.ParamNumber),
                         Type = rule.ReturnType,
                         Param = rule.ParamNumber,
                         Index = -1,
@@ -538,11 +534,10 @@ namespace DynamicsExpressionFields.Extensions
 
                 if (rule.Type == CrmRuleType.CurrentID)
                 {
-                    var temp = rule;
                     fields.Add(new CrmRuleParam
                     {
                         Code = "#Id",
-                        Display = string.Format("#Id ({1})", temp.ParamNumber, "Current ID"),
+                        Display = string.Format("#Id ({1})", rule.ParamNumber, "Current ID"),
                         Type = rule.ReturnType,
                         Param = 0,
                         Index = -1,
@@ -551,11 +546,10 @@ namespace DynamicsExpressionFields.Extensions
 
                 if (rule.Type == CrmRuleType.CallingUser)
                 {
-                    var temp = rule;
                     fields.Add(new CrmRuleParam
                     {
                         Code = "#User",
-                        Display = string.Format("#User ({1})", temp.ParamNumber, "Calling User"),
+                        Display = string.Format("#User ({1})", rule.ParamNumber, "Calling User"),
                         Type = rule.ReturnType,
                         Param = 0,
                         Index = -1,
@@ -1254,7 +1248,7 @@ namespace DynamicsExpressionFields.Extensions
             return request;
         }
 
-        public static OrganizationRequest GetUpdateEntityTriggerRequet(Entity entity)
+        public static OrganizationRequest GetUpdateEntityTriggerRequest(Entity entity)
         {
             var request = new OrganizationRequest();
             request.RequestName = "Update";

@@ -53,7 +53,7 @@ namespace DynamicsExpressionFields.Extensions
         /// <summary>
         /// One entity's metadata with its relationships.
         /// </summary>
-        public static OrganizationRequest GetAllRelationsShips(string entityLogicalName)
+        public static OrganizationRequest GetAllRelationships(string entityLogicalName)
         {
             return GetEntity(entityLogicalName, EntityFilters.Relationships);
         }

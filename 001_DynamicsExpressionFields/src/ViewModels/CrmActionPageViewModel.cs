@@ -281,13 +281,13 @@ namespace DynamicsExpressionFields.ViewModels
         /// -1 means no ForEach parameter. CheckForm sets it when exactly one ForEach parameter is
         /// used.
         /// </summary>
-        public int ForEarchParamNumber
+        public int ForEachParamNumber
         {
             get { return _forEachParamNumber; }
             set
             {
                 _forEachParamNumber = value;
-                OnNotifyPropertyChanged("ForEarchParamNumber");
+                OnNotifyPropertyChanged("ForEachParamNumber");
             }
         }
 
@@ -470,9 +470,9 @@ namespace DynamicsExpressionFields.ViewModels
             FilterText = filter;
         }
 
-        public IRaisableCommand CleatFilterTextCommand { get; set; }
+        public IRaisableCommand ClearFilterTextCommand { get; set; }
 
-        public void CleatFilterTextCommandExecute()
+        public void ClearFilterTextCommandExecute()
         {
             FilterText = "";
         }
@@ -483,10 +483,10 @@ namespace DynamicsExpressionFields.ViewModels
         {
             IsBusy = true;
             QueryFactory.ExecuteQuery(QueryFactory.GetAllAttributes(SelectedEntity.LogicalName),
-                RetrieveAllAttributeCommandCompeleted);
+                RetrieveAllAttributeCommandCompleted);
         }
 
-        public void RetrieveAllAttributeCommandCompeleted(IAsyncResult result)
+        public void RetrieveAllAttributeCommandCompleted(IAsyncResult result)
         {
             // The service callback arrives off the UI thread. Bound properties must be set on the
             // dispatcher thread.
@@ -585,7 +585,7 @@ namespace DynamicsExpressionFields.ViewModels
         public void RetrieveAllRelationShipsCommandExecute()
         {
             IsBusy = true;
-            QueryFactory.ExecuteQuery(QueryFactory.GetAllRelationsShips(SelectedEntity.LogicalName),
+            QueryFactory.ExecuteQuery(QueryFactory.GetAllRelationships(SelectedEntity.LogicalName),
                 RetrieveAllRelationShipsCommandCompleted);
         }
 
@@ -686,7 +686,7 @@ namespace DynamicsExpressionFields.ViewModels
 
         /// <summary>
         /// Very important method that checkes the selected attributes and expressions
-        /// also, it will defines the ForEarchParamNumber property
+        /// also, it will defines the ForEachParamNumber property
         /// </summary>
         private string CheckForm()
         {
@@ -722,13 +722,13 @@ namespace DynamicsExpressionFields.ViewModels
             
             if (foreachParams.Count == 1)
             {
-                ForEarchParamNumber = foreachParams[0];
+                ForEachParamNumber = foreachParams[0];
             }
             else
             {
                 // With no ForEach parameter found, -1 replaces any number that an earlier check
                 // found.
-                ForEarchParamNumber = -1;
+                ForEachParamNumber = -1;
             }
 
 
@@ -825,7 +825,7 @@ namespace DynamicsExpressionFields.ViewModels
             // Default depth is 1, and -1 means no ForEach parameter until CheckForm finds one.
             MaxExecutionDepth = 1;
             ParamsList = crmRules.GetParamsList();
-            ForEarchParamNumber = -1;
+            ForEachParamNumber = -1;
 
             EntitiesList = entities;
             Expressions = new List<FieldExpression>();
@@ -853,7 +853,7 @@ namespace DynamicsExpressionFields.ViewModels
             // Commands are created last. Setters that call ValidateCommand.RaiseCanExecuteChanged
             // must not run above this point, because ValidateCommand is still null there.
             FilterExpressionsCommand = CommandFactory.CreateCommand<string>("", FilterExpressionsCommandExecute);
-            CleatFilterTextCommand = CommandFactory.CreateCommand("", CleatFilterTextCommandExecute);
+            ClearFilterTextCommand = CommandFactory.CreateCommand("", ClearFilterTextCommandExecute);
 
             RetrieveAllAttributeCommand = CommandFactory.CreateCommand("", RetrieveAllAttributeCommandExecute);
             RetrieveAllRelationShipsCommand = CommandFactory.CreateCommand("", RetrieveAllRelationShipsCommandExecute);
@@ -888,7 +888,7 @@ namespace DynamicsExpressionFields.ViewModels
                         ConditionExpression = ConditionExpression,
                         MaxDepth = MaxExecutionDepth,
                         AsAdmin = AsAdmin,
-                        ForEachParamNumber = ForEarchParamNumber,
+                        ForEachParamNumber = ForEachParamNumber,
                         EntityLogicalName = SelectedEntity.LogicalName,
                         FieldExpressions = _allExpressions.Where(f => !string.IsNullOrWhiteSpace(f.Expression)).ToArray()
                     };
@@ -900,7 +900,7 @@ namespace DynamicsExpressionFields.ViewModels
                         ConditionExpression = ConditionExpression,
                         MaxDepth = MaxExecutionDepth,
                         AsAdmin = AsAdmin,
-                        ForEachParamNumber = ForEarchParamNumber,
+                        ForEachParamNumber = ForEachParamNumber,
                         EntityLogicalName = SelectedEntity.LogicalName,
                         FieldExpressions = _allExpressions.Where(f => !string.IsNullOrWhiteSpace(f.Expression)).ToArray(),
                         ExpressionId =
@@ -920,7 +920,7 @@ namespace DynamicsExpressionFields.ViewModels
                         ConditionExpression = ConditionExpression,
                         MaxDepth = MaxExecutionDepth,
                         AsAdmin = AsAdmin,
-                        ForEachParamNumber = ForEarchParamNumber,
+                        ForEachParamNumber = ForEachParamNumber,
                         EntityLogicalName = SelectedEntity.LogicalName,
                         ExpressionId =
                             new FieldExpression
@@ -939,7 +939,7 @@ namespace DynamicsExpressionFields.ViewModels
                         ConditionExpression = ConditionExpression,
                         MaxDepth = MaxExecutionDepth,
                         AsAdmin = AsAdmin,
-                        ForEachParamNumber = ForEarchParamNumber,
+                        ForEachParamNumber = ForEachParamNumber,
                         EntityLogicalName = SelectedEntity.LogicalName,
                         RelationshipLogicalName = SelectedRelationship.IntersectEntityName,
                         FieldExpressions = new[]
@@ -972,7 +972,7 @@ namespace DynamicsExpressionFields.ViewModels
                         ConditionExpression = ConditionExpression,
                         MaxDepth = MaxExecutionDepth,
                         AsAdmin = AsAdmin,
-                        ForEachParamNumber = ForEarchParamNumber,
+                        ForEachParamNumber = ForEachParamNumber,
                         EntityLogicalName = SelectedEntity.LogicalName,
                         RelationshipLogicalName = SelectedRelationship.IntersectEntityName,
                         FieldExpressions = new[]
@@ -1002,7 +1002,7 @@ namespace DynamicsExpressionFields.ViewModels
                         ConditionExpression = ConditionExpression,
                         MaxDepth = 1,
                         EntityLogicalName = "",
-                        ForEachParamNumber = ForEarchParamNumber,
+                        ForEachParamNumber = ForEachParamNumber,
                         ExpressionId = new FieldExpression
                         {
                             AttributeLogicalName = "",
@@ -1021,7 +1021,7 @@ namespace DynamicsExpressionFields.ViewModels
                         MaxDepth = 1,
                         AsAdmin = AsAdmin,
                         EntityLogicalName = SelectedEntity.LogicalName,
-                        ForEachParamNumber = ForEarchParamNumber,
+                        ForEachParamNumber = ForEachParamNumber,
                         ExpressionId = new FieldExpression
                         {
                             AttributeLogicalName = SelectedEntity.PrimaryIdAttribute,

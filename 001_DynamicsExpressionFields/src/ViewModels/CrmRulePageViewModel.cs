@@ -30,10 +30,10 @@ namespace DynamicsExpressionFields.ViewModels
         public void RetrieveAllAttributeCommandExecute()
         {
             IsBusy = true;
-            QueryFactory.ExecuteQuery(QueryFactory.GetAllAttributes(_entity.LogicalName), RetrieveAllAttributeCommandCompeleted, null);
+            QueryFactory.ExecuteQuery(QueryFactory.GetAllAttributes(_entity.LogicalName), RetrieveAllAttributeCommandCompleted, null);
         }
 
-        public void RetrieveAllAttributeCommandCompeleted(IAsyncResult result)
+        public void RetrieveAllAttributeCommandCompleted(IAsyncResult result)
         {
             // The query completes on a callback, so the work is sent to the UI dispatcher before
             // bound properties are touched.
@@ -273,10 +273,10 @@ namespace DynamicsExpressionFields.ViewModels
         public void RetrieveAllAttributeRequest(string entity)
         {
             IsBusy = true;
-            QueryFactory.ExecuteQuery(QueryFactory.GetAllAttributes(entity), RetrieveAllAttributeRequestCompeleted, entity);
+            QueryFactory.ExecuteQuery(QueryFactory.GetAllAttributes(entity), RetrieveAllAttributeRequestCompleted, entity);
         }
 
-        public void RetrieveAllAttributeRequestCompeleted(IAsyncResult result)
+        public void RetrieveAllAttributeRequestCompleted(IAsyncResult result)
         {
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {

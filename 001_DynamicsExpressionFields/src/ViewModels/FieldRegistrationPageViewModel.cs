@@ -294,13 +294,13 @@ namespace DynamicsExpressionFields.ViewModels
                     // records get custom steps whatever the user selected.
                     _pluginCreationEntities = EntityList.Where(en => selectedEntities.Select(s => s.EntityLogicalName).Contains(en.LogicalName)).ToList();
 
-                    EntityMetadata emd1 = EntityList.FirstOrDefault(a => a.LogicalName == ScheduledTriggerDefinition.EntityName);
-                    EntityMetadata emd2 = EntityList.FirstOrDefault(a => a.LogicalName == FieldTriggerDefinition.EntityName);
+                    EntityMetadata scheduledTriggerMetadata = EntityList.FirstOrDefault(a => a.LogicalName == ScheduledTriggerDefinition.EntityName);
+                    EntityMetadata fieldTriggerMetadata = EntityList.FirstOrDefault(a => a.LogicalName == FieldTriggerDefinition.EntityName);
 
-                    if (!_pluginCreationEntities.Contains(emd1))
-                        _pluginCreationEntities.Add(emd1);
-                    if (!_pluginCreationEntities.Contains(emd2))
-                        _pluginCreationEntities.Add(emd2);
+                    if (!_pluginCreationEntities.Contains(scheduledTriggerMetadata))
+                        _pluginCreationEntities.Add(scheduledTriggerMetadata);
+                    if (!_pluginCreationEntities.Contains(fieldTriggerMetadata))
+                        _pluginCreationEntities.Add(fieldTriggerMetadata);
                     // Custom mode: initial steps are disabled, existing custom images and steps
                     // are removed, then custom steps are created for the chosen entities. Images
                     // are deleted while the steps they point to still exist.
@@ -356,9 +356,9 @@ namespace DynamicsExpressionFields.ViewModels
         public void RetrieveAllAttributeCommandExecute()
         {
             IsBusy = true;
-            QueryFactory.ExecuteQuery(QueryFactory.GetAllAttributes(SelectedEntity.LogicalName), RetrieveAllAttributeCommandCompeleted);
+            QueryFactory.ExecuteQuery(QueryFactory.GetAllAttributes(SelectedEntity.LogicalName), RetrieveAllAttributeCommandCompleted);
         }
-        public void RetrieveAllAttributeCommandCompeleted(IAsyncResult result)
+        public void RetrieveAllAttributeCommandCompleted(IAsyncResult result)
         {
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
@@ -397,17 +397,17 @@ namespace DynamicsExpressionFields.ViewModels
                 // pass, and its close handler carries on from there.
                 if (NeedsUpgrade(triggersCollection))
                 {
-                    MyWindow win1 = new MyWindow() { Height = 160, Width = 400, Title = "Info" };
-                    win1.Content = new UiMessage(CrmMessageType.Info, "Your configuration have to be upgraded.\nDo you want to continue ?", "Upgrade", "Cancel", win1);
-                    win1.Closed += new EventHandler(upgradeWindow_Closed);
-                    win1.Show();
+                    MyWindow upgradeWindow = new MyWindow() { Height = 160, Width = 400, Title = "Info" };
+                    upgradeWindow.Content = new UiMessage(CrmMessageType.Info, "Your configuration have to be upgraded.\nDo you want to continue ?", "Upgrade", "Cancel", upgradeWindow);
+                    upgradeWindow.Closed += new EventHandler(upgradeWindow_Closed);
+                    upgradeWindow.Show();
                 }
                 else if (!_pluginsFixDeclined && PluginsNeedsFix())
                 {
-                    MyWindow win2 = new MyWindow() { Height = 160, Width = 400, Title = "Info" };
-                    win2.Content = new UiMessage(CrmMessageType.Warning, "Your plugins configuration have to be fixed.\nDo you want to continue ?", "Fix", "Cancel", win2);
-                    win2.Closed += new EventHandler(fixPluginsWindow_Closed);
-                    win2.Show();
+                    MyWindow fixPluginsWindow = new MyWindow() { Height = 160, Width = 400, Title = "Info" };
+                    fixPluginsWindow.Content = new UiMessage(CrmMessageType.Warning, "Your plugins configuration have to be fixed.\nDo you want to continue ?", "Fix", "Cancel", fixPluginsWindow);
+                    fixPluginsWindow.Closed += new EventHandler(fixPluginsWindow_Closed);
+                    fixPluginsWindow.Show();
                 }else
                 {
                     List<FieldTrigger> collection = (from entity in triggersCollection.Entities select entity.ToFieldTrigger(EntityList)).ToList();
@@ -615,10 +615,10 @@ namespace DynamicsExpressionFields.ViewModels
         public IRaisableCommand DeleteTriggerCommand { get; set; }
         public void DeleteTriggerCommandExecute()
         {
-            MyWindow win1 = new MyWindow() { Height = 160, Width = 400, Title = "Warning" };
-            win1.Content = new UiMessage(CrmMessageType.Info, string.Format("You are about to delete '{0}' Trigger\nContinue ?", SelectedTrigger.Name), "Continue", "Cancel", win1);
-            win1.Closed += new EventHandler(DeleteTriggerWindow_Closed);
-            win1.Show();
+            MyWindow win = new MyWindow() { Height = 160, Width = 400, Title = "Warning" };
+            win.Content = new UiMessage(CrmMessageType.Info, string.Format("You are about to delete '{0}' Trigger\nContinue ?", SelectedTrigger.Name), "Continue", "Cancel", win);
+            win.Closed += new EventHandler(DeleteTriggerWindow_Closed);
+            win.Show();
         }
         public bool DeleteTriggerCommandCanExecute()
         {
@@ -934,26 +934,23 @@ namespace DynamicsExpressionFields.ViewModels
                     _customPluginSteps.AddRange(p.Steps.Where(s => s.IsCustom));
                 }
 
-                int enabled = _initialPluginSteps.Count(p => p.State == PluginStepState.Disabled);
-                int custenabled = _customPluginSteps.Count(p => p.State == PluginStepState.Disabled);
                 // Any custom step switches the whole screen into custom mode. Enable/disable, the
                 // health check and the fix plans all follow this flag.
                 CustomPlugins = _customPluginSteps.Count > 0;
 
                 if (CustomPlugins)
                 {
-                    bool custEnabled = _customPluginSteps.Any(p=>p.State == PluginStepState.Disabled);
+                    bool customStepsDisabled = _customPluginSteps.Any(p=>p.State == PluginStepState.Disabled);
                     // The Disable button shows when no step of the active set is disabled, and the
                     // Enable button shows otherwise.
-                    ShowDisablePluginsButton = !custEnabled;
-                    ShowEnablePluginsButton = custEnabled;
-                    int custNotOk = _customPluginSteps.Count(p=>!p.IsOk);
+                    ShowDisablePluginsButton = !customStepsDisabled;
+                    ShowEnablePluginsButton = customStepsDisabled;
                 }
                 else
                 {
-                    bool initEnabled = _initialPluginSteps.Any(p => p.State == PluginStepState.Disabled);
-                    ShowDisablePluginsButton = !initEnabled;
-                    ShowEnablePluginsButton = initEnabled;
+                    bool initialStepsDisabled = _initialPluginSteps.Any(p => p.State == PluginStepState.Disabled);
+                    ShowDisablePluginsButton = !initialStepsDisabled;
+                    ShowEnablePluginsButton = initialStepsDisabled;
                 }
 
                 _pluginCreationEntities = new List<EntityMetadata>();
@@ -961,10 +958,10 @@ namespace DynamicsExpressionFields.ViewModels
                 // these again.
                 _pluginCreationEntities = EntityList.Where(e => _customPluginSteps.Select(s => s.FilterEntity).Contains(e.LogicalName)).ToList();
 
-                bool activeStepsExists = CustomPlugins ? _customPluginSteps.Any(p => p.State == PluginStepState.Disabled) : _initialPluginSteps.Any(p => p.State == PluginStepState.Disabled);
+                bool disabledStepsExist = CustomPlugins ? _customPluginSteps.Any(p => p.State == PluginStepState.Disabled) : _initialPluginSteps.Any(p => p.State == PluginStepState.Disabled);
 
                 // The highlighted background marks that some step of the active set is disabled.
-                PageBackGround = new SolidColorBrush() {Color = activeStepsExists ? ExtraUtilities.ConvertFromHtml("#FFFF8585") : Statics.Statics.MainBackground};
+                PageBackGround = new SolidColorBrush() {Color = disabledStepsExist ? ExtraUtilities.ConvertFromHtml("#FFFF8585") : Statics.Statics.MainBackground};
 
                 RetrieveAllTriggersCommand.Execute(null);
             });
@@ -980,10 +977,10 @@ namespace DynamicsExpressionFields.ViewModels
         public IRaisableCommand DisableAllPluginsCommand { get; set; }
         public void DisableAllPluginsCommandExecute()
         {
-            MyWindow win1 = new MyWindow() { Height = 160, Width = 400, Title = "Warning" };
-            win1.Content = new UiMessage(CrmMessageType.Info, "You are about to suspend EasyPlugins Execution\nContinue ?", "Continue", "Cancel", win1);
-            win1.Closed += new EventHandler(DisableAllPluginsWindow_Closed);
-            win1.Show();
+            MyWindow win = new MyWindow() { Height = 160, Width = 400, Title = "Warning" };
+            win.Content = new UiMessage(CrmMessageType.Info, "You are about to suspend EasyPlugins Execution\nContinue ?", "Continue", "Cancel", win);
+            win.Closed += new EventHandler(DisableAllPluginsWindow_Closed);
+            win.Show();
         }
         void DisableAllPluginsWindow_Closed(object sender, EventArgs e)
         {
@@ -1254,13 +1251,13 @@ namespace DynamicsExpressionFields.ViewModels
                 // All update requests are sent at once. _upgradePool records which have replied.
                 foreach (var trigger in _upgradePool.Select(upgrd => triggersCollection.Entities.FirstOrDefault((t => t.Id == upgrd.Key))))
                 {
-                    QueryFactory.ExecuteQuery(AppExtensions.GetUpdateEntityTriggerRequet(trigger), Upgrade1Completed, trigger);
+                    QueryFactory.ExecuteQuery(AppExtensions.GetUpdateEntityTriggerRequest(trigger), UpgradeTriggerCompleted, trigger);
                 }
             }
             return ret;
         }
 
-        public void Upgrade1Completed(IAsyncResult result)
+        public void UpgradeTriggerCompleted(IAsyncResult result)
         {
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {

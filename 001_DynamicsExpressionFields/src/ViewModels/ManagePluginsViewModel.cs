@@ -75,8 +75,8 @@ namespace DynamicsExpressionFields.ViewModels
             }
         }
 
-        public IRaisableCommand CleatFilterTextCommand { get; set; }
-        public void CleatFilterTextCommandExecute()
+        public IRaisableCommand ClearFilterTextCommand { get; set; }
+        public void ClearFilterTextCommandExecute()
         {
             FilterText = string.Empty;
         }
@@ -140,7 +140,7 @@ namespace DynamicsExpressionFields.ViewModels
         {
             // The commands are created first because the IsCustom and FilterText setters below
             // call RaiseCanExecuteChanged on ValidateCommand.
-            CleatFilterTextCommand = CommandFactory.CreateCommand("", CleatFilterTextCommandExecute);
+            ClearFilterTextCommand = CommandFactory.CreateCommand("", ClearFilterTextCommandExecute);
             ValidateCommand = CommandFactory.CreateCommand("", ValidateCommandExecute, ValidateCommandCanExecute);
             _win = win;
 

@@ -249,7 +249,7 @@ namespace DynamicsExpressionFields.ViewModels
         public void RetrieveAllAttributeCommandExecute()
         {
             QueryFactory.ExecuteQuery(
-                QueryFactory.GetAllAttributes(Trigger.Entity.LogicalName), RetrieveAllAttributeCommandCompeleted, null);
+                QueryFactory.GetAllAttributes(Trigger.Entity.LogicalName), RetrieveAllAttributeCommandCompleted, null);
         }
 
         public bool RetrieveAllAttributeCommandCanExecute()
@@ -257,7 +257,7 @@ namespace DynamicsExpressionFields.ViewModels
             return Trigger.Entity != null;
         }
 
-        public void RetrieveAllAttributeCommandCompeleted(IAsyncResult result)
+        public void RetrieveAllAttributeCommandCompleted(IAsyncResult result)
         {
             // The metadata reply is handled on the UI thread because Trigger.Entity.Attributes and
             // IsBusy are bound to the view.

@@ -16,13 +16,13 @@ namespace DynamicsExpressionFields.Views
         {
             InitializeComponent();
 
-            var pastEcontextMenu = new ContextMenu();
-            pastEcontextMenu.Items.Add(new MenuItem
+            var pasteContextMenu = new ContextMenu();
+            pasteContextMenu.Items.Add(new MenuItem
                                            {
                                                Header = "Paste",
                                                Command = new DelegateCommand("", () => ExpressionBox.Text += Clipboard.GetText(), () => true)
                                            });
-            ContextMenuService.SetContextMenu(ExpressionBox, pastEcontextMenu);
+            ContextMenuService.SetContextMenu(ExpressionBox, pasteContextMenu);
 
             ViewModel = new ExpressionEditorPageViewModel(fieldExpression, parent);
             DataContext = ViewModel;
