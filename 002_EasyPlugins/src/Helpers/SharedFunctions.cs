@@ -18,7 +18,7 @@ namespace EasyPlugins.Helpers
     using Microsoft.Crm.Sdk.Messages;
     using System.Web;
     using System.Windows.Forms;
-    using Script = DynamicExpresso;
+    using DynamicExpresso;
   
     public static class SharedFunctions
     { 
@@ -697,7 +697,7 @@ namespace EasyPlugins.Helpers
                 Regex regex = new Regex(@"\#p(?<index1>\d+)\[(?<index2>\d+)\]", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture | RegexOptions.IgnorePatternWhitespace);
                 if (rule.Type == CrmRuleType.Calculated)
                 {
-                    var interpreter = new Script.Interpreter();
+                    var interpreter = new Interpreter();
                     foreach (var kvp in returnValue)
                     {
                         // "#" is not valid in interpreter identifiers, so "#p1" becomes "_p1".
@@ -1029,7 +1029,7 @@ namespace EasyPlugins.Helpers
 
             for (int i = 0; i < count; i++)
             {
-                var interpreter = new Script.Interpreter();
+                var interpreter = new Interpreter();
                 if (forEachLoop)
                 {
                     interpreter.SetVariable(forEachParamReplace, objForEach[i]);
@@ -1107,7 +1107,7 @@ namespace EasyPlugins.Helpers
 
                     foreach (var fe in expressions)
                     {
-                        var expressionInterpreter = new Script.Interpreter();
+                        var expressionInterpreter = new Interpreter();
                         if (forEachLoop)
                         {
                             expressionInterpreter.SetVariable(forEachParamReplace, objForEach[i]);
