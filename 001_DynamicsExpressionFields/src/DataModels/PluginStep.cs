@@ -199,11 +199,11 @@ namespace DynamicsExpressionFields.DataModels
             // The entity type comes from a linked filter record under the alias "f_", so it
             // arrives wrapped in an AliasedValue. When it is absent or not aliased, FilterEntity
             // stays null.
-            object tmpEntLogChild = entity.GetAttributeValue<object>("f_.primaryobjecttypecode");
+            object aliasedFilterEntity = entity.GetAttributeValue<object>("f_.primaryobjecttypecode");
             
-            if (tmpEntLogChild != null && tmpEntLogChild is AliasedValue)
+            if (aliasedFilterEntity != null && aliasedFilterEntity is AliasedValue)
             {
-                FilterEntity = ((AliasedValue)tmpEntLogChild).Value.ToString();
+                FilterEntity = ((AliasedValue)aliasedFilterEntity).Value.ToString();
             }
 
             // Images start empty and are filled after construction. Until then IsOk is false for

@@ -206,10 +206,10 @@ namespace DynamicsExpressionFields.ViewModels
         {
             if (_dataToImport.Count > 0)
             {
-                XportObject xMessage = _dataToImport.First();
-                AppExtensions.PushDate(xMessage, true);
-                QueryFactory.ExecuteQuery(AppExtensions.GetImportTriggerRequest(xMessage), ImportCommandExecuteCompleted, null);
-                _dataToImport.Remove(xMessage);
+                XportObject xport = _dataToImport.First();
+                AppExtensions.PushDate(xport, true);
+                QueryFactory.ExecuteQuery(AppExtensions.GetImportTriggerRequest(xport), ImportCommandExecuteCompleted, null);
+                _dataToImport.Remove(xport);
             }
         }
 
